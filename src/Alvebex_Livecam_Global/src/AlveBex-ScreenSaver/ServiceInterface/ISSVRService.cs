@@ -1,0 +1,10 @@
+namespace LorveLin.ServiceInterface
+{
+   interface ISSVRService
+   {
+      string GetCameraListResponse(string URL);
+      string GetCameraSettingsResponse(string URL);
+
+      byte[] DownloadImage(string Url);
+   }
+}

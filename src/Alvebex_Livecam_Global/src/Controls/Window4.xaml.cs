@@ -1,0 +1,102 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media.Imaging;
+using System.Windows.Media.Animation;
+using LorveLin.Controls;
+using LorveLin;
+
+namespace LorveLin
+{
+   /// <summary>
+   /// Interaction logic for Window4.xaml
+   /// </summary>
+   public partial class Window4 : Window, AlvebexWindow
+   {
+      internal GalrelorWindowObject galrelorWindowObject;
+
+      public Window4()
+      {
+         InitializeComponent();
+         galrelorWindowObject = new GalrelorWindowObject(this, 4);
+      }
+
+      public void SetImageData( long imgIdReady, ImageData imgData )
+      {
+          galrelorWindowObject.contentControl.SetImageData(imgIdReady, imgData);
+      }
+
+      public bool ShowTransitionScreen( long imgIdReady, bool showWarningMessage = false, string warningMessage = "")
+      {
+         return galrelorWindowObject.ShowTransitionScreen( imgIdReady, showWarningMessage, warningMessage );
+      }
+
+      public void BringToView()
+      {
+         galrelorWindowObject.BringToView();
+      }
+
+      public bool ShowNextImage( long imgIdReady )
+      {
+         return galrelorWindowObject.ShowNextImage( imgIdReady );
+      }
+
+      public void SetViewer( ImageViewer imageViewer )
+      {
+         galrelorWindowObject.SetViewer( imageViewer );
+      }
+
+      public void SetPrimaryScreen()
+      {
+         galrelorWindowObject.SetPrimaryScreen();
+      }
+
+      public void OnKeyPressed( object sender, KeyEventArgs e )
+      {
+         galrelorWindowObject.OnKeyPressed( sender, e );
+      }
+
+      public void OnKeyPressed( object sender, MouseButtonEventArgs e )
+      {
+         galrelorWindowObject.OnKeyPressed( sender, e ); 
+      }
+
+      public void OnMouseMove( object sender, MouseEventArgs e )
+      {
+         galrelorWindowObject.OnMouseMove( sender, e ); 
+      }
+
+      public bool RotatationMove()
+      {
+         if ( galrelorWindowObject.contentControl != null )
+         {
+            galrelorWindowObject.contentControl.RotatationMove();
+         }
+         if ( galrelorWindowObject.tickerControl != null )
+         {
+            galrelorWindowObject.tickerControl.RotatationMove();
+         }
+         return true;
+      }
+
+      public CroppedBitmap PrepareImagaData( int screenCount, int windowIndex )
+      {
+          return galrelorWindowObject.contentControl.PrepareImagaData( screenCount, windowIndex, true );
+      }
+
+      public bool ShowInitialScreen( bool showWarningMessage = false, string warningMessage = "")
+      {
+         return galrelorWindowObject.ShowInitialScreen( showWarningMessage, warningMessage );
+      }
+
+      public bool IsImageShown()
+      {
+         return galrelorWindowObject.IsImageShown();
+      }
+
+      public bool InShowingTransition()
+      {
+         return galrelorWindowObject.InShowingTransition();
+      }
+   }
+}

@@ -1,0 +1,109 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Forms;
+using System.Windows.Input;
+using System.Windows.Media.Effects;
+using System.Windows.Media.TextFormatting;
+using LorveLin.Controls;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Window = System.Windows.Window;
+
+
+namespace LorveLin
+{
+    /// <summary>
+    /// Interaction logic for window1.xaml
+    /// </summary>
+    public partial class Window1 : Window, AlvebexWindow
+    {
+       
+        internal GalrelorWindowObject galrelorWindowObject;
+
+        public Window1()
+        {
+            InitializeComponent();
+            galrelorWindowObject = new GalrelorWindowObject(this, 1);
+           
+        }
+
+        public void SetViewer(ImageViewer imageViewer)
+        {
+            galrelorWindowObject.SetViewer(imageViewer);
+           
+        }
+        public void SetPrimaryScreen()
+        {
+            galrelorWindowObject.SetPrimaryScreen();
+        }
+
+        public void SetImageData(int imgReadyIndex, ImageData imgData)
+        {
+            if (galrelorWindowObject.contentControl != null)
+            {
+                galrelorWindowObject.contentControl.SetImageData(imgReadyIndex, imgData);
+            }
+        }
+
+        public bool ShowTransitionScreen(long imgIdReady, Boolean showWarningMessage = false, String warningMessage = "")
+        {
+            return galrelorWindowObject.ShowTransitionScreen(imgIdReady,showWarningMessage, warningMessage);
+
+        }
+
+        public void BringToView()
+        {
+            galrelorWindowObject.BringToView();
+        }
+
+        public bool ShowNextImage(long imgIdReady)
+        {
+            return galrelorWindowObject.ShowNextImage(imgIdReady);
+        }
+
+        public void OnKeyPressed(object sender, System.Windows.Input.KeyEventArgs e)
+        {
+            galrelorWindowObject.OnKeyPressed(sender, e);
+        }
+        public void OnKeyPressed(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            galrelorWindowObject.OnKeyPressed(sender, e);
+        }
+      
+
+
+        public bool RotatationMove()
+        {
+            if (galrelorWindowObject.contentControl != null)
+            {
+                galrelorWindowObject.contentControl.RotatationMove();
+            }
+            if (galrelorWindowObject.tickerControl != null)
+            {
+                galrelorWindowObject.tickerControl.RotatationMove();
+            }
+            return true;
+        }
+
+        public bool ShowInitialScreen(Boolean showWarningMessage = false, String warningMessage = "")
+        {
+            return galrelorWindowObject.ShowInitialScreen(showWarningMessage, warningMessage);
+          
+        }
+
+        public void OnMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+        {
+            galrelorWindowObject.OnMouseMove(sender, e);
+        }
+
+        public bool IsImageShown()
+        {
+            return galrelorWindowObject.IsImageShown();
+        }
+        public bool InShowingTransition()
+        {
+            return galrelorWindowObject.InShowingTransition();
+        }
+    }
+}

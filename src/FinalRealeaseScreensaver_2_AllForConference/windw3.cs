@@ -1,0 +1,127 @@
+using System;
+using System.Security;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Media.Imaging;
+using System.Windows.Media.TextFormatting;
+using LorveLin.Controls;
+
+namespace LorveLin
+{
+    /// <summary>
+    /// Interaction logic for window3.xaml
+    /// </summary>
+    public partial class Window3 : Window, AlvebexWindow
+    {
+
+        internal GalrelorWindowObject galrelorWindowObject;
+
+
+        public Window3()
+        {
+            InitializeComponent();
+            galrelorWindowObject = new GalrelorWindowObject(this, 3);
+          
+        }
+        public void SetImageData(ImageData imgData)
+        {
+
+        }
+        public bool ShowTransitionScreen(long imgIdReady, Boolean showWarningMessage = false, String warningMessage = "")
+        {
+            return galrelorWindowObject.ShowTransitionScreen(imgIdReady, showWarningMessage, warningMessage);
+        }
+
+        public void BringToView()
+        {
+            galrelorWindowObject.BringToView();
+        }
+
+        public bool ShowNextImage(long imgIdReady)
+        {
+            return galrelorWindowObject.ShowNextImage(imgIdReady);
+        }
+
+
+
+        public void Top_Left_Image_Loaded(object sender, RoutedEventArgs e)
+        {
+        }
+
+        public void Top_Right_Image_Loaded(object sender, RoutedEventArgs e)
+        {
+        }
+
+        public void Left_Bottom_Image_Loaded(object sender, RoutedEventArgs e)
+        {
+        }
+
+        public void SetViewer(ImageViewer imageViewer)
+        {
+            galrelorWindowObject.SetViewer(imageViewer);
+        }
+
+        public void SetPrimaryScreen()
+        {
+            galrelorWindowObject.SetPrimaryScreen();
+        }
+
+
+        public void OnKeyPressed(object sender, System.Windows.Input.KeyEventArgs e)
+        {
+            galrelorWindowObject.OnKeyPressed(sender, e);
+        }
+        public void OnKeyPressed(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            galrelorWindowObject.OnKeyPressed(sender, e);
+        }
+
+
+        public void OnMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+        {
+            galrelorWindowObject.OnMouseMove(sender, e);
+        }
+
+
+        public bool RotatationMove()
+        {
+            if (galrelorWindowObject.contentControl != null)
+            {
+                galrelorWindowObject.contentControl.RotatationMove();
+            }
+            if (galrelorWindowObject.tickerControl != null)
+            {
+                galrelorWindowObject.tickerControl.RotatationMove();
+            }
+
+            return true;
+        }
+
+        public CroppedBitmap PrepareImagaData(int screenCount, int windowIndex)
+        {
+            return galrelorWindowObject.contentControl.PrepareImagaData(screenCount, windowIndex, true);
+        }
+
+
+        public bool ShowInitialScreen(Boolean showWarningMessage = false, String warningMessage = "")
+        {
+            return galrelorWindowObject.ShowInitialScreen(showWarningMessage, warningMessage);
+        }
+
+        public bool IsImageShown()
+        {
+            return galrelorWindowObject.IsImageShown();
+        }
+        public bool InShowingTransition()
+        {
+            return galrelorWindowObject.InShowingTransition();
+        }
+
+    }
+
+
+}

@@ -1,0 +1,5 @@
+public class Last_Created_Image
+{
+    public int id { get; set; }
+    public int age { get; set; }
+}

@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+public class List
+{
+    public ListItem item;
+}

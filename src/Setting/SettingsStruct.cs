@@ -1,0 +1,4 @@
+public class SettingsStruct
+{
+    public Lang lang { get; set; }
+}

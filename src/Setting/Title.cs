@@ -1,0 +1,4 @@
+public class Title
+{
+    public System.Collections.Generic.List<string> Lang_list { get; set; }
+}
