@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using LorveLin.Web;
 using LorveLin.Storing;
-using LorveLin.DB;
 using System.Threading;
 using System.Windows.Threading;
 using System.Diagnostics;

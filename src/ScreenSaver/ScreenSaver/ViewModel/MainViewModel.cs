@@ -1,6 +1,5 @@
 using LorveLin.CustomMapper;
 using LorveLin.Model;
-using LorveLin.Model.HelperClasses;
 using LorveLin.Web;
 using System;
 using System.Collections;
