@@ -146,6 +146,11 @@ namespace LorveLin
                 appSettings = new ApplicationSettings();
 
                 this.db_model = db_model;
+
+                waitingThread = new WaitingThread(this, true, viewModel);
+                workerThread = new Thread(waitingThread.Run);
+                workerThread.IsBackground = true;
+                workerThread.Start();
         }
 
         private void Window_Closed(object sender, EventArgs e)
@@ -258,6 +263,7 @@ namespace LorveLin
 
         private void ActivationCode_TextBox_Loaded(object sender, RoutedEventArgs e)
         {
+            ((TextBox)sender).Text = appSettings.ActivationCode;
         }
 
         private void Duration_ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
