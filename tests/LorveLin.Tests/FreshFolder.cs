@@ -28,7 +28,9 @@ namespace LorveLin.Tests
         /// </summary>
         protected AlvebexModel Reopen(AlvebexModel saved)
         {
-            File.Copy(saved.dbPath, Path.Combine(folder, "AlveBexDB.xml"), true);
+            string read = Path.Combine(folder, "AlveBexDB.xml");
+            if (saved.dbPath != read)
+                File.Copy(saved.dbPath, read, true);
             return new AlvebexModel(true);
         }
 

@@ -35,7 +35,7 @@ namespace LorveLin.Model
         }
 
         /// <summary>
-        /// Table whose columns are the properties declared on its row class.
+        /// Table whose columns are the properties declared on its row class, and whose rows are of that class.
         /// Value columns default to 0/false; the auto-increment column counts from 1.
         /// </summary>
         public abstract class AlvebexDataTable<TRow> : TypedTableBase<TRow> where TRow : DataRow
@@ -68,9 +68,9 @@ namespace LorveLin.Model
                 get { return Rows.Count; }
             }
 
-            protected override Type GetRowType()
+            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
             {
-                return typeof(TRow);
+                return (TRow)Activator.CreateInstance(typeof(TRow), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { builder }, null);
             }
         }
 
@@ -82,31 +82,16 @@ namespace LorveLin.Model
             {
                 return (ApplicationSettingsRow)Rows.Find(Version);
             }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new ApplicationSettingsRow(builder);
-            }
         }
 
         public class StoredListDataDataTable : AlvebexDataTable<StoredListDataRow>
         {
             public StoredListDataDataTable() : base("StoredListData", "ID") { }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new StoredListDataRow(builder);
-            }
         }
 
         public class CurrentListDataDataTable : AlvebexDataTable<CurrentListDataRow>
         {
             public CurrentListDataDataTable() : base("CurrentListData", "ID") { }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new CurrentListDataRow(builder);
-            }
         }
 
         public class ImageDataTable : AlvebexDataTable<ImageRow>
@@ -117,61 +102,31 @@ namespace LorveLin.Model
             {
                 return (ImageRow)Rows.Find(WebImageID);
             }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new ImageRow(builder);
-            }
         }
 
         public class LiveTickerDataTable : AlvebexDataTable<LiveTickerRow>
         {
             public LiveTickerDataTable() : base("LiveTicker") { }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new LiveTickerRow(builder);
-            }
         }
 
         public class PositionDataTable : AlvebexDataTable<PositionRow>
         {
             public PositionDataTable() : base("Position") { }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new PositionRow(builder);
-            }
         }
 
         public class Sponsor_logoDataTable : AlvebexDataTable<Sponsor_logoRow>
         {
             public Sponsor_logoDataTable() : base("Sponsor_logo", "ID") { }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new Sponsor_logoRow(builder);
-            }
         }
 
         public class HotspotsDataTable : AlvebexDataTable<HotspotsRow>
         {
             public HotspotsDataTable() : base("Hotspots", "ID") { }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new HotspotsRow(builder);
-            }
         }
 
         public class Distributor_LogoDataTable : AlvebexDataTable<Distributor_LogoRow>
         {
             public Distributor_LogoDataTable() : base("Distributor_Logo") { }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new Distributor_LogoRow(builder);
-            }
         }
 
         public class ApplicationSettingsRow : DataRow
