@@ -365,7 +365,7 @@ namespace LorveLin.Web
                                             if (db_model.StoreTableData<AlvebexDataSet.ImageDataTable, AlvebexDataSet.ImageRow, ImageData>(rec.image_id, imageTable, db_model.db.Image, "WebImageID"))
                                             {
                                                 String settingsUrl = rec.settings;
-                                                if (!ParseCameraSettingsResponse(cameraSettingsResponse, rec.image_id, tableID, ts, settingsUrl))
+                                                if (!ParseCameraSettingsResponse(cameraSettingsResponse, rec.image_id, rec.ID, ts, settingsUrl))
                                                 {
                                                     Trace.TraceError("ParseCameraListResponse (!ParseCameraSettingsResponse -  {0} {1} \n {2} ", DateTime.Now.ToLongTimeString(), rec.image_id, cameraSettingsResponse);
                                                 }
@@ -505,13 +505,13 @@ namespace LorveLin.Web
                 if (lastIndex == -1)
                 {
                     lastIndex = web_path.LastIndexOf("/");
+                }
                 
-                    if (lastIndex != -1)
-                    {
-                        string file = web_path.Substring(lastIndex+1);
-                        
-                        return file;
-                    }
+                if (lastIndex != -1)
+                {
+                    string file = web_path.Substring(lastIndex+1);
+                    
+                    return file;
                 }
                 
             }

@@ -51,6 +51,10 @@ namespace LorveLin.Tests
             Assert.Equal(2, second);
             Assert.Equal(42, model.db.LiveTicker.Single().ID);
             Assert.Equal(43, model.db.CurrentListData.Last().Image_id);
+
+            long positionId = 42;
+            Assert.True(model.StoreTableData<Position>(ref positionId, new Position { angle = "180", list = 1 }, model.db.Position));
+            Assert.Equal("180", model.db.Position.Single().angle);
         }
 
         [Fact]

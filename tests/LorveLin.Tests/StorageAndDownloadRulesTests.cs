@@ -22,6 +22,7 @@ namespace LorveLin.Tests
         public void DownloadedFilesAreNamedByTheLastPartOfTheirUrl()
         {
             Assert.Equal("main-logo.png", DownloadHandler.GetFileNameFromWebName("http://backend.example/ssvr/files/main-logo.png"));
+            Assert.Equal("hotspot.png", DownloadHandler.GetFileNameFromWebName("ssvr\\files\\hotspot.png"));
             Assert.Null(DownloadHandler.GetFileNameFromWebName("main-logo.png"));
             Assert.Null(DownloadHandler.GetFileNameFromWebName(null));
         }

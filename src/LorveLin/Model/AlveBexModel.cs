@@ -444,7 +444,8 @@ namespace LorveLin.Model
                     //Insert Into Table                                              
                     lock (thisLock)
                     {
-                        tableRow[colName] = id;
+                        if (!string.IsNullOrEmpty(colName))
+                            tableRow[colName] = id;
                         dbTable.Rows.Add(tableRow);
 
                         if (!string.IsNullOrEmpty(colName))

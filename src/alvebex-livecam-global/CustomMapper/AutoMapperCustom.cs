@@ -46,7 +46,7 @@ namespace LorveLin.CustomMapper
                 {
                     if (srcprop.DeclaringType.Equals(source.GetType()))
                     {
-                        var propValue = srcprop.GetGetMethod().Invoke(source, null) == DBNull.Value ? 0 : srcprop.GetGetMethod().Invoke(source, null);
+                        var propValue = srcprop.GetGetMethod().Invoke(source, null) == DBNull.Value ? null : srcprop.GetGetMethod().Invoke(source, null);
                         foreach (var destProp in ((TDestination)dest).GetType().GetProperties())
                         {
                             if (destProp.Name.ToLower() == srcprop.Name.ToLower())

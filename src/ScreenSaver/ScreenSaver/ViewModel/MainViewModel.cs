@@ -126,6 +126,7 @@ namespace LorveLin.ViewModel
 
                 var elementsAdded = 0;
                 var counter = 0;
+                max_list_size = ((GetApplicationSettings().StorageLimit + 1) * 50 * 1000 * 1000) / fullDefaultFileSize;
                 if (SVRListToUpdate.Count < max_list_size)
                 {
                     max_list_size = SVRListToUpdate.Count;
