@@ -142,7 +142,7 @@ namespace LorveLin.Controls
                 animation.Duration = TimeSpan.FromSeconds(calcDuratonTime);
                 animation.Source = PathAnimationSource.X;
                 
-                if (pathAnimationStoryboard == null)
+                if (pathAnimationStoryboard == null || pathAnimationStoryboard.IsFrozen)
                 {
                     pathAnimationStoryboard = new Storyboard();
                 }
@@ -291,6 +291,7 @@ namespace LorveLin.Controls
 
                         g.Dispose();
                         newBmp.Dispose();
+                        bmp.Dispose();
 
                         bmpImage = new BitmapImage();
                         bmpImage.BeginInit();
@@ -398,7 +399,7 @@ namespace LorveLin.Controls
                     
                     Trace.TraceInformation("PrepareImagaData  xMove {0}  {1} \n", xMove, imgData.WebImageID);
                     
-                    ImageUserControl.currentXPos += (int)((windowIndex - 1) * (this.parent.Width - xMove));
+                    ImageUserControl.currentXPos = (int)((windowIndex - 1) * (this.parent.Width - xMove));
                     Int32Rect inbmrct = new Int32Rect();
                     inbmrct.X = ImageUserControl.currentXPos;
                     inbmrct.Y = 0;
@@ -469,7 +470,7 @@ namespace LorveLin.Controls
                             xOffset = (bmpImage.PixelWidth - (int)SystemParameters.VirtualScreenWidth) / (int)screenCount;
                         }
 
-                        ImageUserControl.currentXPos += (int)((windowIndex - 1) * (this.parent.Width));
+                        ImageUserControl.currentXPos = (int)((windowIndex - 1) * (this.parent.Width));
 
                         Int32Rect inbmrct = new Int32Rect();
                         inbmrct.X = ImageUserControl.currentXPos;
@@ -527,8 +528,11 @@ namespace LorveLin.Controls
                 int positionX = 0;
                 for (int imagIter = 0; imagIter <= screensInImage && !ImageViewer.doExit; imagIter++)
                 {
-                    g.DrawImage(System.Drawing.Image.FromStream(bmpImage.StreamSource),
-                        new System.Drawing.Rectangle(positionX, 0, bmpImage.PixelWidth, (int)parent.Height )) ;
+                    using (System.Drawing.Image frame = System.Drawing.Image.FromStream(bmpImage.StreamSource))
+                    {
+                        g.DrawImage(frame,
+                            new System.Drawing.Rectangle(positionX, 0, bmpImage.PixelWidth, (int)parent.Height )) ;
+                    }
                     positionX += bmpImage.PixelWidth;
                 }
                 bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
@@ -600,13 +604,13 @@ namespace LorveLin.Controls
 
             // Calculate stride, and allocate enough pixels
             // for the ARGB array we use for the alpha channe.
-            int stride = (bmp.Format.BitsPerPixel + 7) / 8 * bmp.PixelWidth;
+            int stride = (PixelFormats.Bgra32.BitsPerPixel + 7) / 8 * bmp.PixelWidth;
             byte[] pixels = new byte[bmp.PixelHeight * stride];
 
             // Fill in the pixels array       
-            bmp.CopyPixels(pixels, stride, 0);
+            new FormatConvertedBitmap(bmp, PixelFormats.Bgra32, null, 0).CopyPixels(pixels, stride, 0);
 
-            int bytesPerPixel = (bmp.Format.BitsPerPixel + 7) / 8;
+            int bytesPerPixel = (PixelFormats.Bgra32.BitsPerPixel + 7) / 8;
 
             for (int u = 0; u < bmp.PixelHeight && !ImageViewer.doExit; u++)
             {
@@ -628,8 +632,8 @@ namespace LorveLin.Controls
                     pixelHeight,
                     bmp.DpiX,
                     bmp.DpiY,
-                    bmp.Format,
-                    bmp.Palette,
+                    PixelFormats.Bgra32,
+                    null,
                     pixels,
                     stride);
 
@@ -713,7 +717,7 @@ namespace LorveLin.Controls
 
                             if (!viewer.viewModel.HotSpotImageFileExists(iconFileName))
                             {
-                                img_copy = System.Drawing.Image.FromStream(SetAlpha(bntm, elem.icons_colour).StreamSource);
+                                img_copy = System.Drawing.Image.FromStream((SetAlpha(bntm, elem.icons_colour) ?? bntm).StreamSource);
                             }
                             else
                             {
@@ -723,6 +727,7 @@ namespace LorveLin.Controls
                             // DRAW HOTSPOT IN DOWNLOADED IMAGE
                             g.DrawImage(img_copy,
                                 new System.Drawing.Rectangle(left, top, width, height));
+                            img_copy.Dispose();
 
                             System.Drawing.Color title_col = new System.Drawing.Color();
                             System.Drawing.ColorConverter cc = new System.Drawing.ColorConverter();

@@ -113,6 +113,7 @@ namespace LorveLin.Controls
 
         public void SetData(Ticker data)
         {
+            StopThreads();
             tickerData = data;
             formattedClockText = null;
 

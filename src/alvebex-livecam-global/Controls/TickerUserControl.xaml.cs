@@ -111,6 +111,7 @@ namespace LorveLin.Controls {
                 Storyboard.SetTargetProperty(translateXAnimation, new PropertyPath(TranslateTransform.XProperty));
 
                 translateXAnimation.Freeze();
+                pathAnimationStoryboard.Children.Clear();
                 pathAnimationStoryboard.Children.Add(translateXAnimation);
                 pathAnimationStoryboard.BeginTime = TimeSpan.FromSeconds(0);
                 pathAnimationStoryboard.AutoReverse = false;
