@@ -126,7 +126,7 @@ namespace LorveLin.ViewModel
 
                 var elementsAdded = 0;
                 var counter = 0;
-                max_list_size = ((GetApplicationSettings().StorageLimit + 1) * 50 * 1000 * 1000) / fullDefaultFileSize;
+                max_list_size = GetStorageListSize();
                 if (SVRListToUpdate.Count < max_list_size)
                 {
                     max_list_size = SVRListToUpdate.Count;
@@ -251,6 +251,14 @@ namespace LorveLin.ViewModel
             return elementsAdded;
         }
 
+        /// <summary>
+        /// Number of pictures of full default size the storage limit holds
+        /// </summary>
+        private int GetStorageListSize()
+        {
+            return ((GetApplicationSettings().StorageLimit + 1) * 50 * 1000 * 1000) / fullDefaultFileSize;
+        }
+
         public AlvebexModel GetDB()
         {
             return db_model;
@@ -259,7 +267,7 @@ namespace LorveLin.ViewModel
         public void InitializeData()
         {
             //Checking storage limit
-            max_list_size = ((GetApplicationSettings().StorageLimit + 1) * 50 * 1000 * 1000) / fullDefaultFileSize;
+            max_list_size = GetStorageListSize();
 
             Trace.TraceError("InitializeData -  {0} ", DateTime.Now.ToLongTimeString());
 
