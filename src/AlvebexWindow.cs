@@ -9,7 +9,7 @@ namespace LorveLin
    {
       void SetPrimaryScreen();
       void BringToView();
-      bool RotatationMove();
+      bool RotationMove();
       
       /// <summary>
       ///    Shows the transition screen with custom optional message.

@@ -22,7 +22,7 @@ using Rectangle = System.Windows.Shapes.Rectangle;
 
 namespace LorveLin
 {
-    class GalrelorWindowObject : AlvebexWindow
+    class AlvebexWindowObject : AlvebexWindow
     {
         private ImageViewer viewer;
        
@@ -45,14 +45,14 @@ namespace LorveLin
         internal volatile bool imageShown;
         internal volatile bool showingTransition;
 
-        internal byte[] ditrib_logo;
+        internal byte[] distributorLogo;
         internal String transitionString;
         internal ApplicationSettings settings;
 
         protected internal Boolean primaryScreen { get; set; }
         internal Point lastMousePos = new Point(0, 0);
         
-        public GalrelorWindowObject(Window window, int indexOfWindow)
+        public AlvebexWindowObject(Window window, int indexOfWindow)
         {
             this.window = window;
             this.indexOfWindow = indexOfWindow;
@@ -93,7 +93,7 @@ namespace LorveLin
         public bool ShowNextImage(long imgIdReady)
         {
             if (viewer == null || viewer.viewModel == null || contentControl == null || tickerControl == null || clockUserControl == null || tickerViewBox == null || viewer.viewModel.GetElement() == null) return false;
-            ditrib_logo = viewer.viewModel.GetDistributorLogoForTransition();
+            distributorLogo = viewer.viewModel.GetDistributorLogoForTransition();
             transitionString = viewer.viewModel.GetElement().name;
             settings = viewer.viewModel.GetApplicationSettings();
             for (int i = 2; i > 0; --i)
@@ -104,7 +104,7 @@ namespace LorveLin
                     {
                         contentControl.SetImageData(imgIdReady, viewer.viewModel.GetNextImage());
                     }
-                    contentControl.PrepareImagaData(viewer.screenCount, indexOfWindow, true);
+                    contentControl.PrepareImageData(viewer.screenCount, indexOfWindow, true);
                     i = 0;
                 }
                 catch (OutOfMemoryException e)
@@ -198,7 +198,7 @@ namespace LorveLin
             return showingTransition;
         }
 
-        public bool RotatationMove()
+        public bool RotationMove()
         {
            
             return false;
@@ -259,18 +259,18 @@ namespace LorveLin
             text += " Mode: "; 
             text += (settings.CameraMode == 1) ? "Best" : "Live";
             var transitionContentObject = new Canvas();
-            TextBlock ww = new TextBlock();
-            ww.Text = transitionString;
-            ww.FontFamily = new FontFamily("Gotham");
-            ww.FontSize = 60;
-            ww.Foreground = Brushes.White;
-            ww.TextAlignment = TextAlignment.Center;
-            ww.TextWrapping = TextWrapping.Wrap;
-            ww.HorizontalAlignment = HorizontalAlignment.Center;
-            ww.VerticalAlignment  = VerticalAlignment.Bottom;
-            ww.Width = window.Width;
-            ww.Height = window.Height/5.0;
-            ww.Margin = new Thickness(0.0, 200.0, 0.0, 0.0);
+            TextBlock nameTB = new TextBlock();
+            nameTB.Text = transitionString;
+            nameTB.FontFamily = new FontFamily("Gotham");
+            nameTB.FontSize = 60;
+            nameTB.Foreground = Brushes.White;
+            nameTB.TextAlignment = TextAlignment.Center;
+            nameTB.TextWrapping = TextWrapping.Wrap;
+            nameTB.HorizontalAlignment = HorizontalAlignment.Center;
+            nameTB.VerticalAlignment  = VerticalAlignment.Bottom;
+            nameTB.Width = window.Width;
+            nameTB.Height = window.Height/5.0;
+            nameTB.Margin = new Thickness(0.0, 200.0, 0.0, 0.0);
             Canvas.SetBottom(new TextBlock() { Text = text, FontFamily = new FontFamily("Gotham"), FontSize = 25, Foreground =  Brushes.Black}, 10);
             
             
@@ -288,15 +288,15 @@ namespace LorveLin
             {
                 rectangle.Fill = Brushes.Gray;
             }
-                Canvas.SetTop(ww, (window.Height - ww.ActualHeight) / 2.0);
+                Canvas.SetTop(nameTB, (window.Height - nameTB.ActualHeight) / 2.0);
 
             Canvas.SetTop(rectangle, 0);
             transitionContentObject.Children.Add(rectangle);
 
 
-            if (ditrib_logo != null && ditrib_logo.Length > 0)
+            if (distributorLogo != null && distributorLogo.Length > 0)
             {
-                var memStream = new MemoryStream(ditrib_logo);
+                var memStream = new MemoryStream(distributorLogo);
                 var tImg = new Image();
                 var src = new BitmapImage();
                 src.BeginInit();
@@ -325,7 +325,7 @@ namespace LorveLin
                 transitionContentObject.Children.Add(tImg);
             }
 
-            transitionContentObject.Children.Add(ww);
+            transitionContentObject.Children.Add(nameTB);
 
 
             if (showWarningMessage)
@@ -359,7 +359,7 @@ namespace LorveLin
 
       
 
-        protected CroppedBitmap PrepareTransitionImagaData()
+        protected CroppedBitmap PrepareTransitionImageData()
         {
             CroppedBitmap finalImage = null;
             return finalImage;

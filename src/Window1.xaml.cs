@@ -19,91 +19,91 @@ namespace LorveLin
     public partial class Window1 : Window, AlvebexWindow
     {
        
-        internal GalrelorWindowObject galrelorWindowObject;
+        internal AlvebexWindowObject alvebexWindowObject;
 
         public Window1()
         {
             InitializeComponent();
-            galrelorWindowObject = new GalrelorWindowObject(this, 1);
+            alvebexWindowObject = new AlvebexWindowObject(this, 1);
            
         }
 
         public void SetViewer(ImageViewer imageViewer)
         {
-            galrelorWindowObject.SetViewer(imageViewer);
+            alvebexWindowObject.SetViewer(imageViewer);
            
         }
         public void SetPrimaryScreen()
         {
-            galrelorWindowObject.SetPrimaryScreen();
+            alvebexWindowObject.SetPrimaryScreen();
         }
 
         public void SetImageData(int imgReadyIndex, ImageData imgData)
         {
-            if (galrelorWindowObject.contentControl != null)
+            if (alvebexWindowObject.contentControl != null)
             {
-                galrelorWindowObject.contentControl.SetImageData(imgReadyIndex, imgData);
+                alvebexWindowObject.contentControl.SetImageData(imgReadyIndex, imgData);
             }
         }
 
         public bool ShowTransitionScreen(long imgIdReady, Boolean showWarningMessage = false, String warningMessage = "")
         {
-            return galrelorWindowObject.ShowTransitionScreen(imgIdReady,showWarningMessage, warningMessage);
+            return alvebexWindowObject.ShowTransitionScreen(imgIdReady,showWarningMessage, warningMessage);
 
         }
 
         public void BringToView()
         {
-            galrelorWindowObject.BringToView();
+            alvebexWindowObject.BringToView();
         }
 
         public bool ShowNextImage(long imgIdReady)
         {
-            return galrelorWindowObject.ShowNextImage(imgIdReady);
+            return alvebexWindowObject.ShowNextImage(imgIdReady);
         }
 
         public void OnKeyPressed(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            galrelorWindowObject.OnKeyPressed(sender, e);
+            alvebexWindowObject.OnKeyPressed(sender, e);
         }
         public void OnKeyPressed(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            galrelorWindowObject.OnKeyPressed(sender, e);
+            alvebexWindowObject.OnKeyPressed(sender, e);
         }
       
 
 
-        public bool RotatationMove()
+        public bool RotationMove()
         {
-            if (galrelorWindowObject.contentControl != null)
+            if (alvebexWindowObject.contentControl != null)
             {
-                galrelorWindowObject.contentControl.RotatationMove();
+                alvebexWindowObject.contentControl.RotationMove();
             }
-            if (galrelorWindowObject.tickerControl != null)
+            if (alvebexWindowObject.tickerControl != null)
             {
-                galrelorWindowObject.tickerControl.RotatationMove();
+                alvebexWindowObject.tickerControl.RotationMove();
             }
             return true;
         }
 
         public bool ShowInitialScreen(Boolean showWarningMessage = false, String warningMessage = "")
         {
-            return galrelorWindowObject.ShowInitialScreen(showWarningMessage, warningMessage);
+            return alvebexWindowObject.ShowInitialScreen(showWarningMessage, warningMessage);
           
         }
 
         public void OnMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            galrelorWindowObject.OnMouseMove(sender, e);
+            alvebexWindowObject.OnMouseMove(sender, e);
         }
 
         public bool IsImageShown()
         {
-            return galrelorWindowObject.IsImageShown();
+            return alvebexWindowObject.IsImageShown();
         }
         public bool InShowingTransition()
         {
-            return galrelorWindowObject.InShowingTransition();
+            return alvebexWindowObject.InShowingTransition();
         }
     }
 }

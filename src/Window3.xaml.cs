@@ -18,13 +18,13 @@ namespace LorveLin
     public partial class Window3 : Window, AlvebexWindow
     {
 
-        internal GalrelorWindowObject galrelorWindowObject;
+        internal AlvebexWindowObject alvebexWindowObject;
 
 
         public Window3()
         {
             InitializeComponent();
-            galrelorWindowObject = new GalrelorWindowObject(this, 3);
+            alvebexWindowObject = new AlvebexWindowObject(this, 3);
           
         }
         public void SetImageData(ImageData imgData)
@@ -33,17 +33,17 @@ namespace LorveLin
         }
         public bool ShowTransitionScreen(long imgIdReady, Boolean showWarningMessage = false, String warningMessage = "")
         {
-            return galrelorWindowObject.ShowTransitionScreen(imgIdReady, showWarningMessage, warningMessage);
+            return alvebexWindowObject.ShowTransitionScreen(imgIdReady, showWarningMessage, warningMessage);
         }
 
         public void BringToView()
         {
-            galrelorWindowObject.BringToView();
+            alvebexWindowObject.BringToView();
         }
 
         public bool ShowNextImage(long imgIdReady)
         {
-            return galrelorWindowObject.ShowNextImage(imgIdReady);
+            return alvebexWindowObject.ShowNextImage(imgIdReady);
         }
 
 
@@ -62,63 +62,63 @@ namespace LorveLin
 
         public void SetViewer(ImageViewer imageViewer)
         {
-            galrelorWindowObject.SetViewer(imageViewer);
+            alvebexWindowObject.SetViewer(imageViewer);
         }
 
         public void SetPrimaryScreen()
         {
-            galrelorWindowObject.SetPrimaryScreen();
+            alvebexWindowObject.SetPrimaryScreen();
         }
 
 
         public void OnKeyPressed(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            galrelorWindowObject.OnKeyPressed(sender, e);
+            alvebexWindowObject.OnKeyPressed(sender, e);
         }
         public void OnKeyPressed(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            galrelorWindowObject.OnKeyPressed(sender, e);
+            alvebexWindowObject.OnKeyPressed(sender, e);
         }
 
 
         public void OnMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            galrelorWindowObject.OnMouseMove(sender, e);
+            alvebexWindowObject.OnMouseMove(sender, e);
         }
 
 
-        public bool RotatationMove()
+        public bool RotationMove()
         {
-            if (galrelorWindowObject.contentControl != null)
+            if (alvebexWindowObject.contentControl != null)
             {
-                galrelorWindowObject.contentControl.RotatationMove();
+                alvebexWindowObject.contentControl.RotationMove();
             }
-            if (galrelorWindowObject.tickerControl != null)
+            if (alvebexWindowObject.tickerControl != null)
             {
-                galrelorWindowObject.tickerControl.RotatationMove();
+                alvebexWindowObject.tickerControl.RotationMove();
             }
 
             return true;
         }
 
-        public CroppedBitmap PrepareImagaData(int screenCount, int windowIndex)
+        public CroppedBitmap PrepareImageData(int screenCount, int windowIndex)
         {
-            return galrelorWindowObject.contentControl.PrepareImagaData(screenCount, windowIndex, true);
+            return alvebexWindowObject.contentControl.PrepareImageData(screenCount, windowIndex, true);
         }
 
 
         public bool ShowInitialScreen(Boolean showWarningMessage = false, String warningMessage = "")
         {
-            return galrelorWindowObject.ShowInitialScreen(showWarningMessage, warningMessage);
+            return alvebexWindowObject.ShowInitialScreen(showWarningMessage, warningMessage);
         }
 
         public bool IsImageShown()
         {
-            return galrelorWindowObject.IsImageShown();
+            return alvebexWindowObject.IsImageShown();
         }
         public bool InShowingTransition()
         {
-            return galrelorWindowObject.InShowingTransition();
+            return alvebexWindowObject.InShowingTransition();
         }
 
     }

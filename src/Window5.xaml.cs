@@ -12,12 +12,12 @@ namespace LorveLin
    /// </summary>
    public partial class Window5 : Window, AlvebexWindow
    {
-      internal GalrelorWindowObject galrelorWindowObject;
+      internal AlvebexWindowObject alvebexWindowObject;
 
       public Window5()
       {
          InitializeComponent();
-         galrelorWindowObject = new GalrelorWindowObject( this, 5 );
+         alvebexWindowObject = new AlvebexWindowObject( this, 5 );
       }
       public void SetImageData( ImageData imgData )
       {
@@ -26,75 +26,75 @@ namespace LorveLin
 
       public bool ShowTransitionScreen( long imgIdReady, bool showWarningMessage = false, string warningMessage = "")
       {
-         return galrelorWindowObject.ShowTransitionScreen( imgIdReady, showWarningMessage, warningMessage );
+         return alvebexWindowObject.ShowTransitionScreen( imgIdReady, showWarningMessage, warningMessage );
       }
 
       public void BringToView()
       {
-         galrelorWindowObject.BringToView();
+         alvebexWindowObject.BringToView();
       }
 
       public bool ShowNextImage( long imgIdReady )
       {
-         return galrelorWindowObject.ShowNextImage( imgIdReady );
+         return alvebexWindowObject.ShowNextImage( imgIdReady );
       }
 
       public void SetViewer( ImageViewer imageViewer )
       {
-         galrelorWindowObject.SetViewer( imageViewer );
+         alvebexWindowObject.SetViewer( imageViewer );
       }
 
       public void SetPrimaryScreen()
       {
-         galrelorWindowObject.SetPrimaryScreen();
+         alvebexWindowObject.SetPrimaryScreen();
       }
 
       public void OnKeyPressed( object sender, KeyEventArgs e )
       {
-         galrelorWindowObject.OnKeyPressed( sender, e );
+         alvebexWindowObject.OnKeyPressed( sender, e );
       }
 
       public void OnKeyPressed( object sender, MouseButtonEventArgs e )
       {
-         galrelorWindowObject.OnKeyPressed( sender, e ); 
+         alvebexWindowObject.OnKeyPressed( sender, e ); 
       }
 
       public void OnMouseMove( object sender, MouseEventArgs e )
       {
-         galrelorWindowObject.OnMouseMove( sender, e ); 
+         alvebexWindowObject.OnMouseMove( sender, e ); 
       }
 
-      public bool RotatationMove()
+      public bool RotationMove()
       {
-         if ( galrelorWindowObject.contentControl != null )
+         if ( alvebexWindowObject.contentControl != null )
          {
-            galrelorWindowObject.contentControl.RotatationMove();
+            alvebexWindowObject.contentControl.RotationMove();
          }
-         if ( galrelorWindowObject.tickerControl != null )
+         if ( alvebexWindowObject.tickerControl != null )
          {
-            galrelorWindowObject.tickerControl.RotatationMove();
+            alvebexWindowObject.tickerControl.RotationMove();
          }
          return true;
       }
 
-      public CroppedBitmap PrepareImagaData( int screenCount, int windowIndex )
+      public CroppedBitmap PrepareImageData( int screenCount, int windowIndex )
       {
-          return galrelorWindowObject.contentControl.PrepareImagaData( screenCount, windowIndex, true );
+          return alvebexWindowObject.contentControl.PrepareImageData( screenCount, windowIndex, true );
       }
 
       public bool ShowInitialScreen( bool showWarningMessage = false, string warningMessage = "")
       {
-         return galrelorWindowObject.ShowInitialScreen( showWarningMessage, warningMessage );
+         return alvebexWindowObject.ShowInitialScreen( showWarningMessage, warningMessage );
       }
 
       public bool IsImageShown()
       {
-         return galrelorWindowObject.IsImageShown();
+         return alvebexWindowObject.IsImageShown();
       }
 
       public bool InShowingTransition()
       {
-         return galrelorWindowObject.InShowingTransition();
+         return alvebexWindowObject.InShowingTransition();
       }
    }
 }

@@ -12,12 +12,12 @@ namespace LorveLin
    /// </summary>
    public partial class Window6 : Window, AlvebexWindow
    {
-      internal GalrelorWindowObject galrelorWindowObject;
+      internal AlvebexWindowObject alvebexWindowObject;
 
       public Window6()
       {
          InitializeComponent();
-         galrelorWindowObject = new GalrelorWindowObject(this, 6);
+         alvebexWindowObject = new AlvebexWindowObject(this, 6);
       }
 
       public void SetImageData( ImageData imgData)
@@ -26,17 +26,17 @@ namespace LorveLin
 
       public bool ShowTransitionScreen(long imgIdReady, bool showWarningMessage = false, string warningMessage = "")
       {
-         return galrelorWindowObject.ShowTransitionScreen( imgIdReady, showWarningMessage, warningMessage );
+         return alvebexWindowObject.ShowTransitionScreen( imgIdReady, showWarningMessage, warningMessage );
       }
 
       public void BringToView()
       {
-         galrelorWindowObject.BringToView();
+         alvebexWindowObject.BringToView();
       }
 
       public bool ShowNextImage( long imgIdReady )
       {
-         return galrelorWindowObject.ShowNextImage( imgIdReady );
+         return alvebexWindowObject.ShowNextImage( imgIdReady );
       }
 
       public void Main_Image_Loaded(object sender, RoutedEventArgs e)
@@ -45,60 +45,60 @@ namespace LorveLin
 
       public void SetViewer( ImageViewer imageViewer )
       {
-         galrelorWindowObject.SetViewer( imageViewer );
+         alvebexWindowObject.SetViewer( imageViewer );
       }
 
       public void SetPrimaryScreen()
       {
-         galrelorWindowObject.SetPrimaryScreen();
+         alvebexWindowObject.SetPrimaryScreen();
       }
 
       public void OnKeyPressed( object sender, KeyEventArgs e )
       {
-         galrelorWindowObject.OnKeyPressed( sender, e );
+         alvebexWindowObject.OnKeyPressed( sender, e );
       }
 
       public void OnKeyPressed( object sender, MouseButtonEventArgs e )
       {
-         galrelorWindowObject.OnKeyPressed( sender, e ); 
+         alvebexWindowObject.OnKeyPressed( sender, e ); 
       }
 
       public void OnMouseMove( object sender, MouseEventArgs e )
       {
-         galrelorWindowObject.OnMouseMove( sender, e ); 
+         alvebexWindowObject.OnMouseMove( sender, e ); 
       }
 
-      public bool RotatationMove()
+      public bool RotationMove()
       {
-         if ( galrelorWindowObject.contentControl != null )
+         if ( alvebexWindowObject.contentControl != null )
          {
-            galrelorWindowObject.contentControl.RotatationMove();
+            alvebexWindowObject.contentControl.RotationMove();
          }
-         if ( galrelorWindowObject.tickerControl != null )
+         if ( alvebexWindowObject.tickerControl != null )
          {
-            galrelorWindowObject.tickerControl.RotatationMove();
+            alvebexWindowObject.tickerControl.RotationMove();
          }
          return true;
       }
 
-      public CroppedBitmap PrepareImagaData( int screenCount, int windowIndex )
+      public CroppedBitmap PrepareImageData( int screenCount, int windowIndex )
       {
-          return galrelorWindowObject.contentControl.PrepareImagaData( screenCount, windowIndex, true );
+          return alvebexWindowObject.contentControl.PrepareImageData( screenCount, windowIndex, true );
       }
 
       public bool ShowInitialScreen( bool showWarningMessage = false, string warningMessage = "")
       {
-         return galrelorWindowObject.ShowInitialScreen( showWarningMessage, warningMessage );
+         return alvebexWindowObject.ShowInitialScreen( showWarningMessage, warningMessage );
       }
 
       public bool IsImageShown()
       {
-         return galrelorWindowObject.IsImageShown();
+         return alvebexWindowObject.IsImageShown();
       }
 
       public bool InShowingTransition()
       {
-         return galrelorWindowObject.InShowingTransition();
+         return alvebexWindowObject.InShowingTransition();
       }
    }
 }

@@ -143,17 +143,17 @@ namespace LorveLin.Controls
 
                     if (!String.IsNullOrEmpty(tickerData.overlay_colour))
                     {
-                        Color color3 = (Color)ColorConverter.ConvertFromString(tickerData.overlay_colour);
+                        Color overlayColor = (Color)ColorConverter.ConvertFromString(tickerData.overlay_colour);
                         if (tickerData.overlay_transparency != null)
                         {
-                            color3.A = (byte)(255 * Convert.ToByte(tickerData.overlay_transparency) / 100);
+                            overlayColor.A = (byte)(255 * Convert.ToByte(tickerData.overlay_transparency) / 100);
                         }
-                        LinearGradientBrush brush6 = new LinearGradientBrush();
-                        brush6.StartPoint = new Point(0, 0);
-                        brush6.EndPoint = new Point((double)((float)1f), (double)((float)1f));
-                        brush6.GradientStops.Add(new GradientStop(color3, 0D));
-                        brush6.GradientStops.Add(new GradientStop(color3, 1D));
-                        this.Background = brush6;
+                        LinearGradientBrush overlayBrush = new LinearGradientBrush();
+                        overlayBrush.StartPoint = new Point(0, 0);
+                        overlayBrush.EndPoint = new Point((double)((float)1f), (double)((float)1f));
+                        overlayBrush.GradientStops.Add(new GradientStop(overlayColor, 0D));
+                        overlayBrush.GradientStops.Add(new GradientStop(overlayColor, 1D));
+                        this.Background = overlayBrush;
                     }
 
                     this.VerticalContentAlignment = System.Windows.VerticalAlignment.Center;

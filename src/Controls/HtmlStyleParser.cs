@@ -19,7 +19,7 @@ namespace LorveLin.Controls
             parentControl = parent;
         }
 
-        internal static string ParseEnities(string htmlText)
+        internal static string ParseEntities(string htmlText)
         {
             string sb = "";
 
@@ -80,8 +80,8 @@ namespace LorveLin.Controls
                     {
                         string foreColor = "";
                         foreColor = nodes.Attributes[0].Value.Substring(colorPosIndex + 7, colorEndPosIndex - (colorPosIndex + 7));
-                        Color Color1 = (Color)ColorConverter.ConvertFromString(foreColor);
-                        Brush brush = new SolidColorBrush(Color1);
+                        Color color = (Color)ColorConverter.ConvertFromString(foreColor);
+                        Brush brush = new SolidColorBrush(color);
 
                         int count = nodes.InnerText.Length;
                         if(textCounter + count > textOut.Length)
@@ -217,7 +217,7 @@ namespace LorveLin.Controls
                 }
             }
             fontSize = ControlsHelper.GetFontSize(parentControl.tickerData.live_ticker_height);
-            parentControl.aproximatellyCharWidth = (int)(fontSize * 0.5f);
+            parentControl.approximateCharWidth = (int)(fontSize * 0.5f);
             
             int textCounter = 0;
             
@@ -284,7 +284,7 @@ namespace LorveLin.Controls
                                             }
                                             else
                                                 count = 0;
-                                            Trace.TraceInformation("HtmlParser::SetFontStylet count {0} Length {1}\n", count, textOut.Length);
+                                            Trace.TraceInformation("HtmlParser::SetFontStyle count {0} Length {1}\n", count, textOut.Length);
                                         }
                                         parentControl.formattedText.SetFontStyle(FontStyles.Italic, textCounter, count);
                                     }
@@ -295,8 +295,8 @@ namespace LorveLin.Controls
                                     {
                                         if (nodes.Attributes[0].Name == "color" && !string.IsNullOrEmpty(nodes.Attributes[0].Value))
                                         {
-                                            Color Color1 = (Color)ColorConverter.ConvertFromString(nodes.Attributes[0].Value);
-                                            Brush brush = new SolidColorBrush(Color1);
+                                            Color color = (Color)ColorConverter.ConvertFromString(nodes.Attributes[0].Value);
+                                            Brush brush = new SolidColorBrush(color);
                                             int count = nodes.InnerText.Length;
 
                                             if (textCounter + count > textOut.Length)
@@ -403,7 +403,7 @@ namespace LorveLin.Controls
 
                 for (int i = 1; i <= 7 && !ImageViewer.doExit; i++)
                 {
-                    if (textOut.Length * parentControl.aproximatellyCharWidth >= parentControl.Width)
+                    if (textOut.Length * parentControl.approximateCharWidth >= parentControl.Width)
                         break;
                     textOut += textOut;
                 }

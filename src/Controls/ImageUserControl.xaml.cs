@@ -64,7 +64,7 @@ namespace LorveLin.Controls
             return true;
         }
 
-        public bool RotatationMove()
+        public bool RotationMove()
         {
             
             Reset(true);
@@ -80,7 +80,7 @@ namespace LorveLin.Controls
             }
 
             int duration = viewer.viewModel.GetApplicationSettings().CameraDurationTime;
-            int calcDuratonTime = 0;
+            int calcDurationTime = 0;
             
             if (imageCtrl != null && imageCtrl.Source != null && imgData.Initial_auto_pan != 0)
             {
@@ -96,23 +96,23 @@ namespace LorveLin.Controls
 
                 PathGeometry gm = new PathGeometry();
 
-                calcDuratonTime = (int) parent.Width / (Math.Abs(imgData.Initial_auto_pan));
+                calcDurationTime = (int) parent.Width / (Math.Abs(imgData.Initial_auto_pan));
 
                 if (imgPosition != null && !string.IsNullOrEmpty(imgPosition.angle) && imgPosition.angle == "360")
                 {
-                    calcDuratonTime = width / (Math.Abs(imgData.Initial_auto_pan));
+                    calcDurationTime = width / (Math.Abs(imgData.Initial_auto_pan));
 
                     if (imgData.Initial_auto_pan < 0)
                     {
                         gm.AddGeometry(new LineGeometry(
                         new System.Windows.Point(0.0f,0.0f), new System.Windows.Point(width,0.0f)));
-                        Trace.TraceInformation("RotatationMove  width {0}  \n", width);
+                        Trace.TraceInformation("RotationMove  width {0}  \n", width);
                     }
                     else if (imgData.Initial_auto_pan > 0)
                     {
                         gm.AddGeometry(new LineGeometry(
                         new System.Windows.Point(0.0f,0.0f),new System.Windows.Point(-width,0.0f)));
-                        Trace.TraceInformation("RotatationMove  width {0}  \n", -width);
+                        Trace.TraceInformation("RotationMove  width {0}  \n", -width);
                     }
                 }
                 else
@@ -120,26 +120,26 @@ namespace LorveLin.Controls
                     int widthToMove = (bmpImage.PixelWidth - (int)(SystemParameters.VirtualScreenWidth)) / (int)viewer.screenCount;
                     if (widthToMove > 0)
                     {
-                        calcDuratonTime = widthToMove / (Math.Abs(imgData.Initial_auto_pan));
+                        calcDurationTime = widthToMove / (Math.Abs(imgData.Initial_auto_pan));
 
                         if (imgData.Initial_auto_pan < 0)
                         {
                             gm.AddGeometry(new LineGeometry(
                             new System.Windows.Point(0.0f,0.0f), new System.Windows.Point(widthToMove,0.0f)));
-                            Trace.TraceInformation("RotatationMove  widthToMove {0}  \n", widthToMove);
+                            Trace.TraceInformation("RotationMove  widthToMove {0}  \n", widthToMove);
                         }
                         else if (imgData.Initial_auto_pan > 0)
                         {
                             gm.AddGeometry(new LineGeometry(
                             new System.Windows.Point(0.0f,0.0f),new System.Windows.Point(-widthToMove,0.0f)));
-                            Trace.TraceInformation("RotatationMove  widthToMove {0}  \n", -widthToMove);
+                            Trace.TraceInformation("RotationMove  widthToMove {0}  \n", -widthToMove);
                         }
                     }
                 }
 
                 animation.PathGeometry = gm;
                 gm.Freeze();
-                animation.Duration = TimeSpan.FromSeconds(calcDuratonTime);
+                animation.Duration = TimeSpan.FromSeconds(calcDurationTime);
                 animation.Source = PathAnimationSource.X;
                 
                 if (pathAnimationStoryboard == null || pathAnimationStoryboard.IsFrozen)
@@ -198,16 +198,16 @@ namespace LorveLin.Controls
                 return;
             }
 
-            BitmapImage bntm = null;
+            BitmapImage bitmapImage = null;
 
             MemoryStream stream = null;
             try
             {
                 stream = new MemoryStream(img);
-                bntm = new BitmapImage();
-                bntm.BeginInit();
-                bntm.StreamSource = stream;
-                bntm.EndInit();
+                bitmapImage = new BitmapImage();
+                bitmapImage.BeginInit();
+                bitmapImage.StreamSource = stream;
+                bitmapImage.EndInit();
             }
             catch (ArgumentException ex)
             {
@@ -227,14 +227,14 @@ namespace LorveLin.Controls
             int PixelWidth = 0;
             int PixelHeight = 1;
 
-            if (bntm == null || stream == null)
+            if (bitmapImage == null || stream == null)
             {
                 imgData = null;
                 return;
             }
-            PixelWidth = bntm.PixelWidth;
-            PixelHeight = bntm.PixelHeight;
-            bntm = null;
+            PixelWidth = bitmapImage.PixelWidth;
+            PixelHeight = bitmapImage.PixelHeight;
+            bitmapImage = null;
 
             double k = (double)PixelWidth / (double)PixelHeight;
 
@@ -324,7 +324,7 @@ namespace LorveLin.Controls
             this.viewer = imageViewer;
         }
 
-        public CroppedBitmap PrepareImagaData(int screenCount, int windowIndex, bool mainScreen = true)
+        public CroppedBitmap PrepareImageData(int screenCount, int windowIndex, bool mainScreen = true)
         {
             if (bmpImage != null && imgData != null)
             {
@@ -383,9 +383,9 @@ namespace LorveLin.Controls
                     ImageUserControl.currentXPos = 0;
                 }
 
-                System.Windows.Media.TranslateTransform trtr = new System.Windows.Media.TranslateTransform(0f, 0f);
-                this.RenderTransform = trtr;
-                this.imageCtrl.RenderTransform = trtr;
+                System.Windows.Media.TranslateTransform identityTransform = new System.Windows.Media.TranslateTransform(0f, 0f);
+                this.RenderTransform = identityTransform;
+                this.imageCtrl.RenderTransform = identityTransform;
 
                 Height = bmpImage.PixelHeight;
                 Width = bmpImage.PixelWidth;
@@ -393,18 +393,18 @@ namespace LorveLin.Controls
                 if (!animate && bmpImage.PixelWidth <= SystemParameters.VirtualScreenWidth)
                 {
                     Trace.TraceInformation
-                        ("PrepareImagaData::!animate  bmpImage.PixelWidth {0}  System.Windows.SystemParameters.VirtualScreenWidth {1}\n", bmpImage.PixelWidth, SystemParameters.VirtualScreenWidth);
+                        ("PrepareImageData::!animate  bmpImage.PixelWidth {0}  System.Windows.SystemParameters.VirtualScreenWidth {1}\n", bmpImage.PixelWidth, SystemParameters.VirtualScreenWidth);
 
                     int xMove = ((int)SystemParameters.VirtualScreenWidth - bmpImage.PixelWidth) / 2;
                     
-                    Trace.TraceInformation("PrepareImagaData  xMove {0}  {1} \n", xMove, imgData.WebImageID);
+                    Trace.TraceInformation("PrepareImageData  xMove {0}  {1} \n", xMove, imgData.WebImageID);
                     
                     ImageUserControl.currentXPos = (int)((windowIndex - 1) * (this.parent.Width - xMove));
-                    Int32Rect inbmrct = new Int32Rect();
-                    inbmrct.X = ImageUserControl.currentXPos;
-                    inbmrct.Y = 0;
-                    inbmrct.Width = bmpImage.PixelWidth - ImageUserControl.currentXPos;
-                    inbmrct.Height = bmpImage.PixelHeight;
+                    Int32Rect cropRect = new Int32Rect();
+                    cropRect.X = ImageUserControl.currentXPos;
+                    cropRect.Y = 0;
+                    cropRect.Width = bmpImage.PixelWidth - ImageUserControl.currentXPos;
+                    cropRect.Height = bmpImage.PixelHeight;
                     
 
                     Width = bmpImage.PixelWidth;
@@ -413,9 +413,9 @@ namespace LorveLin.Controls
 
                     imageCtrl.Source = null;
 
-                    if (inbmrct.Width > 0)
+                    if (cropRect.Width > 0)
                     {
-                        imageCtrl.Source = new CroppedBitmap(bmpImage, inbmrct);
+                        imageCtrl.Source = new CroppedBitmap(bmpImage, cropRect);
                     }
 
                     if (windowIndex == 1)
@@ -429,14 +429,14 @@ namespace LorveLin.Controls
 
                                     this.imageCtrl.RenderTransform = translateTransform;
 
-                                Trace.TraceInformation("PrepareImagaData 1:  tr.x {0}  xMove {1}  \n", translateTransform.X, xMove);
+                                Trace.TraceInformation("PrepareImageData 1:  tr.x {0}  xMove {1}  \n", translateTransform.X, xMove);
                             }
                             else
                             {
                                 TranslateTransform translateTransform = new TranslateTransform(xMove, 0f);
 
                                 this.imageCtrl.RenderTransform = translateTransform;
-                                Trace.TraceInformation("PrepareImagaData 2:  tr.x {0}  xMove {1}  \n", translateTransform.X, xMove);
+                                Trace.TraceInformation("PrepareImageData 2:  tr.x {0}  xMove {1}  \n", translateTransform.X, xMove);
                             }
 
                         }
@@ -447,14 +447,14 @@ namespace LorveLin.Controls
                                 TranslateTransform translateTransform = new TranslateTransform(xMove, 0f);
                                 this.imageCtrl.RenderTransform = translateTransform;
 
-                                Trace.TraceInformation("PrepareImagaData 3:  tr.x {0}  xMove {1}  \n", translateTransform.X, xMove);
+                                Trace.TraceInformation("PrepareImageData 3:  tr.x {0}  xMove {1}  \n", translateTransform.X, xMove);
                             }
                             else if (bmpImage.PixelWidth > (int)this.parent.Width && screenCount > 1)
                             {
                                 TranslateTransform translateTransform = new TranslateTransform(xMove, 0f);
                                 this.imageCtrl.RenderTransform = translateTransform;
 
-                                Trace.TraceInformation("PrepareImagaData 4:  tr.x {0}  xMove {1}  \n", translateTransform.X, xMove);
+                                Trace.TraceInformation("PrepareImageData 4:  tr.x {0}  xMove {1}  \n", translateTransform.X, xMove);
                             }
                         }
                     }
@@ -472,19 +472,19 @@ namespace LorveLin.Controls
 
                         ImageUserControl.currentXPos = (int)((windowIndex - 1) * (this.parent.Width));
 
-                        Int32Rect inbmrct = new Int32Rect();
-                        inbmrct.X = ImageUserControl.currentXPos;
-                        inbmrct.Y = 0;
-                        inbmrct.Width = bmpImage.PixelWidth - ImageUserControl.currentXPos;
-                        inbmrct.Height = bmpImage.PixelHeight;
+                        Int32Rect cropRect = new Int32Rect();
+                        cropRect.X = ImageUserControl.currentXPos;
+                        cropRect.Y = 0;
+                        cropRect.Width = bmpImage.PixelWidth - ImageUserControl.currentXPos;
+                        cropRect.Height = bmpImage.PixelHeight;
 
                         Width = bmpImage.PixelWidth;
 
                         this.UpdateLayout();
 
-                        if (inbmrct.Width > 0)
+                        if (cropRect.Width > 0)
                         {
-                            imageCtrl.Source = new CroppedBitmap(bmpImage, inbmrct);
+                            imageCtrl.Source = new CroppedBitmap(bmpImage, cropRect);
                             TranslateTransform tr = new TranslateTransform(-xOffset, 0f);
                             this.RenderTransform = tr;
                         }
@@ -496,7 +496,7 @@ namespace LorveLin.Controls
                     }
                     else
                     {
-                        PrepareSecondImagaData(screenCount, windowIndex);
+                        PrepareSecondImageData(screenCount, windowIndex);
                     }
                 }
             }
@@ -504,16 +504,16 @@ namespace LorveLin.Controls
             return null;
         }
 
-        public CroppedBitmap PrepareSecondImagaData(int screenCount, int windowIndex)
+        public CroppedBitmap PrepareSecondImageData(int screenCount, int windowIndex)
         {
             if (bmpImage != null && imgData != null && viewer != null && viewer.viewModel != null)
             {
                 int durationTime = viewer.viewModel.GetApplicationSettings().CameraDurationTime;
-                int calcDuratonTime = durationTime * Math.Abs(imgData.Initial_auto_pan);
+                int calcDurationTime = durationTime * Math.Abs(imgData.Initial_auto_pan);
 
                 int screensInImage = 1;
               
-                screensInImage += (int)((this.parent.Width + calcDuratonTime) / (bmpImage.PixelWidth / (int)screenCount));
+                screensInImage += (int)((this.parent.Width + calcDurationTime) / (bmpImage.PixelWidth / (int)screenCount));
                 
                 if (bmpImage.StreamSource == null || double.IsNaN(parent.Height))
                 {
@@ -552,14 +552,14 @@ namespace LorveLin.Controls
                 {
                     int pos = (int)((screenCount - windowIndex + 1) * this.parent.Width);
                     TranslateTransform tr = new TranslateTransform(-bm.PixelWidth + pos, 0f);
-                            Trace.TraceInformation("PrepareSecondImagaData tr1 x  {0} pos {1} \n", tr.X, pos);
+                            Trace.TraceInformation("PrepareSecondImageData tr1 x  {0} pos {1} \n", tr.X, pos);
                     imageCtrl.RenderTransform = tr;
                 }
                 else if (imgData.Initial_auto_pan >= 0)
                 {
                     int pos = (int)((windowIndex-1) * this.parent.Width);
                     TranslateTransform tr = new TranslateTransform(-pos, 0f);
-                            Trace.TraceInformation("PrepareSecondImagaData tr1 x  {0} pos {1} \n", tr.X, -pos);
+                            Trace.TraceInformation("PrepareSecondImageData tr1 x  {0} pos {1} \n", tr.X, -pos);
 
                     imageCtrl.RenderTransform = tr;
                 }
@@ -693,16 +693,16 @@ namespace LorveLin.Controls
                         {
                             MemoryStream stream = new MemoryStream(img);
 
-                            var bntm = new BitmapImage();
-                            bntm.BeginInit();
-                            bntm.StreamSource = stream;
-                            bntm.EndInit();
-                            bmpHotSpots.Add(bntm);
+                            var iconImage = new BitmapImage();
+                            iconImage.BeginInit();
+                            iconImage.StreamSource = stream;
+                            iconImage.EndInit();
+                            bmpHotSpots.Add(iconImage);
 
                             int left = (int)((double)elem.left / XScale);
                             int top = (int)((double)elem.top / YScale);
-                            int width = (int)((double)bntm.PixelWidth);
-                            int height = (int)((double)bntm.PixelHeight);
+                            int width = (int)((double)iconImage.PixelWidth);
+                            int height = (int)((double)iconImage.PixelHeight);
 
                             if (left > width / 2)
                             {
@@ -717,11 +717,11 @@ namespace LorveLin.Controls
 
                             if (!viewer.viewModel.HotSpotImageFileExists(iconFileName))
                             {
-                                img_copy = System.Drawing.Image.FromStream((SetAlpha(bntm, elem.icons_colour) ?? bntm).StreamSource);
+                                img_copy = System.Drawing.Image.FromStream((SetAlpha(iconImage, elem.icons_colour) ?? iconImage).StreamSource);
                             }
                             else
                             {
-                                img_copy = System.Drawing.Image.FromStream(bntm.StreamSource);
+                                img_copy = System.Drawing.Image.FromStream(iconImage.StreamSource);
                             }
 
                             // DRAW HOTSPOT IN DOWNLOADED IMAGE

@@ -25,7 +25,7 @@ namespace LorveLin.Controls
         protected long imgIdReadyToShow;
         protected long imgIdReadyDesired;
         public double screenScale;
-        private bool aferInitialScreen;
+        private bool afterInitialScreen;
         public static volatile bool doExit = false;
         public static volatile bool updatingList = false;
         public static volatile bool saveDBRemoveList = false;
@@ -152,7 +152,7 @@ namespace LorveLin.Controls
                 {
                 Trace.TraceInformation("Clock_Changed .BringToView \n");
                 this.BringToView();
-                RotatationMove();
+                RotationMove();
                 lock (viewModel.thisLock)
                 {
                     viewModel.MoveNext(ref this.imgIdReadyDesired);
@@ -234,7 +234,7 @@ namespace LorveLin.Controls
                 }
             }
 
-            this.aferInitialScreen = true;
+            this.afterInitialScreen = true;
 
             return true;
         }
@@ -317,7 +317,7 @@ namespace LorveLin.Controls
             return returnValue;
         }
 
-        public bool RotatationMove()
+        public bool RotationMove()
         {
             for (int i = 0; i < screenCount && !doExit; i++)
             {
@@ -325,7 +325,7 @@ namespace LorveLin.Controls
                 {
                     if (windowsList.Count > i)
                     {
-                        Application.Current.Dispatcher.Invoke(new NoArgDelegate(((AlvebexWindow)windowsList[i]).RotatationMove), DispatcherPriority.Render, null);
+                        Application.Current.Dispatcher.Invoke(new NoArgDelegate(((AlvebexWindow)windowsList[i]).RotationMove), DispatcherPriority.Render, null);
                     }
                 }
             }
@@ -456,7 +456,7 @@ namespace LorveLin.Controls
                     {
                         Thread.Sleep(250);
                     }
-                    Trace.TraceInformation("ImageViwer:Run: secondsToWait =  {0} ", viewer.waitingThread.secondsToWait);
+                    Trace.TraceInformation("ImageViewer:Run: secondsToWait =  {0} ", viewer.waitingThread.secondsToWait);
                     if (!updatingList && !viewer.inWaitingState && viewer.transitionScreenNext)
                     {
                         Trace.TraceInformation("ImageViewer.currentSSVRList == null  {0} ", viewer.viewModel.currentSSVRList == null);
@@ -472,7 +472,7 @@ namespace LorveLin.Controls
                         {
                             if (MainViewModel.updateListPending)
                             {
-                                if (!viewer.aferInitialScreen || !viewer.viewModel.allStorageDataInitialized)
+                                if (!viewer.afterInitialScreen || !viewer.viewModel.allStorageDataInitialized)
                                 {
                                     viewer.viewModel.UpdateLists();
                                     lastElementShown = false;

@@ -21,11 +21,11 @@ namespace LorveLin.Controls {
         internal int startPos;
         internal int fontSize;
         internal bool PrimaryScreen { get; set; }
-        internal const int witdhMultiplayer = 6;
+        internal const int widthMultiplier = 6;
 
         internal int indexOfWindow = 0;
 
-        internal int aproximatellyCharWidth = 10;
+        internal int approximateCharWidth = 10;
 
         public TickerUserControl(Border tickerViewBox, Window parent, ClockUserControl clockUserControl)
         {
@@ -65,7 +65,7 @@ namespace LorveLin.Controls {
         /// Creates the ticker animation and starts it in this usercontrol
         /// </summary>
         /// <returns></returns>
-        public bool RotatationMove()
+        public bool RotationMove()
         {
             Reset(pause_only:true);
 
@@ -149,7 +149,7 @@ namespace LorveLin.Controls {
             tickerViewBox.Visibility = Visibility.Collapsed;
             if (data != null && !String.IsNullOrEmpty(data.live_ticker))
             {
-                aproximatellyCharWidth = 10;
+                approximateCharWidth = 10;
                 tickerData.overlay_colour = ControlsHelper.CorrectColorFormat(tickerData.overlay_colour);
                 tickerData.text_colour = ControlsHelper.CorrectColorFormat(tickerData.text_colour);
                 tickerData.background_colour = ControlsHelper.CorrectColorFormat(tickerData.background_colour);
@@ -172,13 +172,13 @@ namespace LorveLin.Controls {
                         overlayColor.A = (byte)(255 * Convert.ToByte(tickerData.overlay_transparency) / 100);
                     }
 
-                    LinearGradientBrush randomGradient = new LinearGradientBrush();
-                    randomGradient.StartPoint = new Point(0, 0);
-                    randomGradient.EndPoint = new Point(1, 1);
-                    randomGradient.GradientStops.Add(new GradientStop(overlayColor, 0.0));
-                    randomGradient.GradientStops.Add(new GradientStop(overlayColor, 1.0));
+                    LinearGradientBrush overlayGradient = new LinearGradientBrush();
+                    overlayGradient.StartPoint = new Point(0, 0);
+                    overlayGradient.EndPoint = new Point(1, 1);
+                    overlayGradient.GradientStops.Add(new GradientStop(overlayColor, 0.0));
+                    overlayGradient.GradientStops.Add(new GradientStop(overlayColor, 1.0));
 
-                    tickerViewBox.Background = randomGradient;
+                    tickerViewBox.Background = overlayGradient;
                 }
                 brush = Brushes.WhiteSmoke;
 
@@ -202,7 +202,7 @@ namespace LorveLin.Controls {
                 int speed = duration * Math.Abs(data.live_ticker_speed);
                 if (!Double.IsNaN(parent.Width))
                 {
-                    Width = witdhMultiplayer * (parent.Width + speed);
+                    Width = widthMultiplier * (parent.Width + speed);
                 }
 
 
@@ -211,7 +211,7 @@ namespace LorveLin.Controls {
                 {
                     fontSize = ControlsHelper.GetFontSize(tickerData.live_ticker_height);
 
-                    aproximatellyCharWidth = (int)(fontSize * 0.2);
+                    approximateCharWidth = (int)(fontSize * 0.2);
                     tokenizedText = tickerData.live_ticker;
                     tokenizedText = tokenizedText.Replace("<p>", "");
                     tokenizedText = tokenizedText.Replace("</p>", "");
@@ -244,7 +244,7 @@ namespace LorveLin.Controls {
                     int numOfLoops = (int)(Width / parent.Width) + 1, counter;
                     for (counter = 1; counter <= numOfLoops && ImageViewer.doExit == false; counter++)
                     {
-                        if (tokenizedText.Length * aproximatellyCharWidth < Width)
+                        if (tokenizedText.Length * approximateCharWidth < Width)
                         {
                             tokenizedText = tokenizedText + " " + tokenizedText;
                         }
@@ -256,7 +256,7 @@ namespace LorveLin.Controls {
                 }
 
                 tickerData.live_ticker = "<p>&nbsp;" + tokenizedText + "&nbsp;</p>";
-                String styledText = HtmlStyleParser.ParseEnities(tickerData.live_ticker);
+                String styledText = HtmlStyleParser.ParseEntities(tickerData.live_ticker);
 
                 if (!String.IsNullOrEmpty(tickerData.live_ticker))
                 {

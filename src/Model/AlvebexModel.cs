@@ -74,7 +74,7 @@ namespace LorveLin.Model
         }
 
 
-        public string GetDefaulHotspotPath()
+        public string GetDefaultHotspotPath()
         {
             return GetDataPath() + "\\Images\\Hotspot";
         }
@@ -243,7 +243,7 @@ namespace LorveLin.Model
             lock (thisLock)
             {
                 var storedListData = this.GetSSVRData(null, false, true);
-                System.Diagnostics.Trace.TraceInformation("Restorind DB", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString());
+                System.Diagnostics.Trace.TraceInformation("Restoring DB", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString());
 
                 if (db != null && storedListData != null && storedListData.Count > 1)
                 {
@@ -513,24 +513,24 @@ namespace LorveLin.Model
 
             if (id != null)
             {
-                System.Reflection.MethodInfo myMethod;
+                System.Reflection.MethodInfo findMethod;
 
                 if (lookupMethod != "")
-                    myMethod = dbTable.GetType().GetMethod("FindBy" + lookupMethod);
+                    findMethod = dbTable.GetType().GetMethod("FindBy" + lookupMethod);
                 else
                 {
                     lookupMethod = dbTable.PrimaryKey[0].ColumnName;
-                    myMethod = dbTable.GetType().GetMethod("FindBy" + lookupMethod);
+                    findMethod = dbTable.GetType().GetMethod("FindBy" + lookupMethod);
                 }
 
-                if (myMethod != null)
+                if (findMethod != null)
                 {
                     object[] toLookup = { id };
 
                     TTableRow tableRow;
                     lock (thisLock)
                     {
-                        tableRow = (TTableRow)myMethod.Invoke(dbTable, toLookup);
+                        tableRow = (TTableRow)findMethod.Invoke(dbTable, toLookup);
                     }
 
                     try
@@ -649,7 +649,7 @@ namespace LorveLin.Model
         {
 
             bool res = true;
-            System.Data.DataRow newSR;
+            System.Data.DataRow newRow;
 
             if (disposed || db == null || listData == null)
                 return false;
@@ -661,19 +661,19 @@ namespace LorveLin.Model
                     if (!ignore_exit && LorveLin.Controls.ImageViewer.doExit)
                         break;
 
-                    newSR = null;
+                    newRow = null;
                     lock (thisLock)
                     {
-                        newSR = db.StoredListData.NewRow();
+                        newRow = db.StoredListData.NewRow();
                     }
 
                     try
                     {
 
-                        newSR = CustomMapper.AutoMapperCustom.MapAppTypes<Data>(newSR, sp, true, "ID");
+                        newRow = CustomMapper.AutoMapperCustom.MapAppTypes<Data>(newRow, sp, true, "ID");
                         lock (thisLock)
                         {
-                            db.StoredListData.Rows.Add(newSR);
+                            db.StoredListData.Rows.Add(newRow);
 
                             Commit();
                         }

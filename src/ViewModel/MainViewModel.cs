@@ -37,7 +37,7 @@ namespace LorveLin.ViewModel
 
         public string lastMessage { get; set; }
 
-        public int SVRListToUpdateLastElement;
+        public int SSVRListToUpdateLastElement;
 
         public IEnumerator currentSSVRList;
         public Queue currentSSVRQueue;
@@ -46,9 +46,9 @@ namespace LorveLin.ViewModel
         /// <summary>
         /// List of items for updating current queue
         /// </summary>
-        public List<Data> SVRListToUpdate = new List<Data>();
+        public List<Data> SSVRListToUpdate = new List<Data>();
 
-        private int minumumElementInListToSwitchTo = 1;
+        private int minimumElementInListToSwitchTo = 1;
         public Data currentListItem;
 
         public IEnumerator storageSSVRList;
@@ -100,14 +100,14 @@ namespace LorveLin.ViewModel
 
         public void MakeUpdateListsPending(List<long> imageList, List<Data> SSVRList, bool eraseOldValue = false)
         {
-            if (SVRListToUpdate != null)
+            if (SSVRListToUpdate != null)
             {
                 if (!makeListUpdate)
                 {
                     makeListUpdate = true;
-                    SVRListToUpdate.Clear();
+                    SSVRListToUpdate.Clear();
 
-                    SVRListToUpdate.AddRange(SSVRList);
+                    SSVRListToUpdate.AddRange(SSVRList);
                     MakeListUpdate();
                     makeListUpdate = false;
                 }
@@ -118,31 +118,31 @@ namespace LorveLin.ViewModel
         {
             if (list == 0)
             {
-                SVRListToUpdateLastElement = 0;
+                SSVRListToUpdateLastElement = 0;
             }
-            if (SVRListToUpdate != null && SVRListToUpdate.Count > 0)
+            if (SSVRListToUpdate != null && SSVRListToUpdate.Count > 0)
             {
                 tempQueue = (Queue)currentSSVRQueue.Clone();
 
                 var elementsAdded = 0;
                 var counter = 0;
                 max_list_size = GetStorageListSize();
-                if (SVRListToUpdate.Count < max_list_size)
+                if (SSVRListToUpdate.Count < max_list_size)
                 {
-                    max_list_size = SVRListToUpdate.Count;
+                    max_list_size = SSVRListToUpdate.Count;
                 }
 
-                Trace.TraceInformation("MakeListUpdate::SVRListToUpdate Count: {0} max_list_size = {1}", SVRListToUpdate.Count, max_list_size);
+                Trace.TraceInformation("MakeListUpdate::SSVRListToUpdate Count: {0} max_list_size = {1}", SSVRListToUpdate.Count, max_list_size);
 
 
-                foreach (var item in SVRListToUpdate)
+                foreach (var item in SSVRListToUpdate)
                 {
                     if (ImageViewer.doExit)
                     {
                         break;
                     }
-                    Trace.TraceInformation("MakeListUpdate::item.ID {0} {1} ", item.ID, SVRListToUpdateLastElement);
-                    if (tempQueue.Count == 0 || item.ID > SVRListToUpdateLastElement)
+                    Trace.TraceInformation("MakeListUpdate::item.ID {0} {1} ", item.ID, SSVRListToUpdateLastElement);
+                    if (tempQueue.Count == 0 || item.ID > SSVRListToUpdateLastElement)
                     {
                         Trace.TraceInformation("MakeListUpdate::((Data)item).image_id: {0} ", item.image_id);
 
@@ -153,7 +153,7 @@ namespace LorveLin.ViewModel
                             {
                                 Trace.TraceInformation("MakeListUpdate::syncSSVRQueue.Enqueue: {0} ", item.image_id);
                                 tempQueue.Enqueue(item);
-                                SVRListToUpdateLastElement = (int)item.ID;
+                                SSVRListToUpdateLastElement = (int)item.ID;
 
                                 if (tempQueue.Count > max_list_size)
                                 {
@@ -180,7 +180,7 @@ namespace LorveLin.ViewModel
                 }
 
                 tempQueue.TrimToSize();
-                if (tempQueue.Count >= minumumElementInListToSwitchTo || tempQueue.Count == SVRListToUpdate.Count)
+                if (tempQueue.Count >= minimumElementInListToSwitchTo || tempQueue.Count == SSVRListToUpdate.Count)
                 {
                     updateListPending = true;
                 }
@@ -628,9 +628,9 @@ namespace LorveLin.ViewModel
                 {
                     if (DownloadHandler.GetFileNameFromWebName(fileName) != null)
                     {
-                        string fileNameNoExtention = DownloadHandler.GetFileNameFromWebName(fileName);
+                        string localFileName = DownloadHandler.GetFileNameFromWebName(fileName);
 
-                        return GetImageBlobFromFile(fileNameNoExtention, "Distributor");
+                        return GetImageBlobFromFile(localFileName, "Distributor");
                     }
                 }
             }
@@ -770,7 +770,7 @@ namespace LorveLin.ViewModel
             string full_path = images_path + unique_name;
             if (!System.IO.File.Exists(full_path))
             {
-                full_path = db_model.GetDefaulHotspotPath() + "/small-logo-red.png";
+                full_path = db_model.GetDefaultHotspotPath() + "/small-logo-red.png";
             }
 
             bool success = false;

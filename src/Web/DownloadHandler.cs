@@ -18,12 +18,12 @@ namespace LorveLin.Web
 
         public event EventHandler Changed
         {
-            add { ei += value; }
-            remove { ei -= value; }
+            add { changed += value; }
+            remove { changed -= value; }
         }
         private ServiceInterface.ISSVRService serviceSSVR;
         private AlvebexModel db_model;
-        private EventHandler ei;
+        private EventHandler changed;
         private MainViewModel viewModel;
         private Thread workerThread;
         private long lastUpdateListTime;
@@ -99,9 +99,9 @@ namespace LorveLin.Web
                             DownloadHandler.showWarningMessage = true; // handle that in the UI thread by showing the UI - hre is the background thread
                         }
 
-                        if (downloadHandler.ei != null && !LorveLin.Controls.ImageViewer.doExit)
+                        if (downloadHandler.changed != null && !LorveLin.Controls.ImageViewer.doExit)
                         {
-                            downloadHandler.ei(this, EventArgs.Empty);
+                            downloadHandler.changed(this, EventArgs.Empty);
                         }
                     }
                 }
@@ -167,8 +167,8 @@ namespace LorveLin.Web
 
                 if (!ViewModel.MainViewModel.updateListPending && !LorveLin.Controls.ImageViewer.doExit) // upodatelist is time consuming don't override it if it's pending 
                 {
-                    viewModel.SVRListToUpdateLastElement = 0;
-                    viewModel.SVRListToUpdate.Clear();
+                    viewModel.SSVRListToUpdateLastElement = 0;
+                    viewModel.SSVRListToUpdate.Clear();
                     GetCameraImageList();
                 }
             }
@@ -708,13 +708,13 @@ namespace LorveLin.Web
 
                     if (!ParseTickerData(tickerData, position, settingsID, imageID))
                     {
-                        Trace.TraceError("DownlaodHandler  (!ParseTickerData() ) -  {0} ", DateTime.Now.ToLongTimeString());                    
+                        Trace.TraceError("DownloadHandler  (!ParseTickerData() ) -  {0} ", DateTime.Now.ToLongTimeString());                    
                     }
 
                     // HOT SPOTS
                     if (!ParseHotSpotData(position, settingsID, imageID, settingsUrl, tickerData))
                     {
-                        Trace.TraceError("DownlaodHandler  (!ParseHotSpotData() ) -  {0} ", DateTime.Now.ToLongTimeString());
+                        Trace.TraceError("DownloadHandler  (!ParseHotSpotData() ) -  {0} ", DateTime.Now.ToLongTimeString());
                     }
 
                 }
@@ -731,7 +731,7 @@ namespace LorveLin.Web
 
                     if (!db_model.StoreTableData<Position>(ref tableID, position_data, (System.Data.DataTable)db_model.db.Position, "ID"))
                     {
-                        Trace.TraceError("DownlaodHandler:ParseCameraSettingsResponse  (position_data != null ) -  {0}  {1}", DateTime.Now.ToLongTimeString(), imageID);
+                        Trace.TraceError("DownloadHandler:ParseCameraSettingsResponse  (position_data != null ) -  {0}  {1}", DateTime.Now.ToLongTimeString(), imageID);
                     }
                 }
             
@@ -774,7 +774,7 @@ namespace LorveLin.Web
                         {
                             if (!db_model.StoreTableData<Sponsor_logo>(ref tableID, record, (System.Data.DataTable)db_model.db.Sponsor_logo, "ID"))
                             {
-                                Trace.TraceError("DownlaodHandler:ParseCameraSettingsResponse  (left_sponsors != null ) -  {0} {1}", DateTime.Now.ToLongTimeString(), imageID);
+                                Trace.TraceError("DownloadHandler:ParseCameraSettingsResponse  (left_sponsors != null ) -  {0} {1}", DateTime.Now.ToLongTimeString(), imageID);
                                 continue;
                             }
                         }
@@ -799,7 +799,7 @@ namespace LorveLin.Web
                         {
                             if ( !db_model.StoreTableData<Sponsor_logo>(ref tableID, record, (System.Data.DataTable)db_model.db.Sponsor_logo, "ID") )
                             {
-                                Trace.TraceError("DownlaodHandler:ParseCameraSettingsResponse  (top_sponsors != null ) -  {0} {1}", DateTime.Now.ToLongTimeString(), imageID);
+                                Trace.TraceError("DownloadHandler:ParseCameraSettingsResponse  (top_sponsors != null ) -  {0} {1}", DateTime.Now.ToLongTimeString(), imageID);
                                 continue;
                             }
                         }
@@ -887,7 +887,7 @@ namespace LorveLin.Web
 
                             if ( !db_model.StoreTableData<Hotspots>(ref tableID, hotSpotsData, (System.Data.DataTable)db_model.db.Hotspots, "ID") )
                             {
-                                Trace.TraceError("DownlaodHandler:ParseHotSpotData  (!db_model.StoreTableData<Hotspots> ) -  {0} {1}", DateTime.Now.ToLongTimeString(), imageID);
+                                Trace.TraceError("DownloadHandler:ParseHotSpotData  (!db_model.StoreTableData<Hotspots> ) -  {0} {1}", DateTime.Now.ToLongTimeString(), imageID);
                                 ret = false;
                             } 
                             else 
@@ -1015,7 +1015,7 @@ namespace LorveLin.Web
                  
                 if ( !db_model.StoreTableData<Ticker>(ref tableID, tickerData, (System.Data.DataTable)db_model.db.LiveTicker, "ID") )
                 {
-                    Trace.TraceError("DownlaodHandler:ParseTickerData  (!db_model.StoreTableData<Ticker> ) -  {0} {1}", DateTime.Now.ToLongTimeString(), imageID);
+                    Trace.TraceError("DownloadHandler:ParseTickerData  (!db_model.StoreTableData<Ticker> ) -  {0} {1}", DateTime.Now.ToLongTimeString(), imageID);
                     ret = false;
                 }
             }
