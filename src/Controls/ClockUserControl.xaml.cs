@@ -150,7 +150,7 @@ namespace LorveLin.Controls
                         }
                         LinearGradientBrush overlayBrush = new LinearGradientBrush();
                         overlayBrush.StartPoint = new Point(0, 0);
-                        overlayBrush.EndPoint = new Point((double)((float)1f), (double)((float)1f));
+                        overlayBrush.EndPoint = new Point(1, 1);
                         overlayBrush.GradientStops.Add(new GradientStop(overlayColor, 0D));
                         overlayBrush.GradientStops.Add(new GradientStop(overlayColor, 1D));
                         this.Background = overlayBrush;

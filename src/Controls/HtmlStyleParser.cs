@@ -389,7 +389,7 @@ namespace LorveLin.Controls
                 {
                     parentControl.formattedText = new FormattedText(textOut, CultureInfo.CurrentCulture,
                         FlowDirection.LeftToRight, new Typeface("Gotham"), fontSize, parentControl.brush);
-                    parentControl.formattedText.MaxTextWidth = 6 * parentControl.parent.Width;
+                    parentControl.formattedText.MaxTextWidth = TickerUserControl.widthMultiplier * parentControl.parent.Width;
                     parentControl.formattedText.MaxTextHeight = parentControl.Height;
                     parentControl.formattedText.MaxLineCount = 1;
                 }
@@ -410,7 +410,7 @@ namespace LorveLin.Controls
                 
                 parentControl.formattedText = new FormattedText(textOut, CultureInfo.CurrentCulture,
                         FlowDirection.LeftToRight, new Typeface("Gotham"), fontSize, parentControl.brush);
-                parentControl.formattedText.MaxTextWidth = 6 * parentControl.parent.Width;
+                parentControl.formattedText.MaxTextWidth = TickerUserControl.widthMultiplier * parentControl.parent.Width;
                 parentControl.formattedText.MaxTextHeight = parentControl.Height;
                 parentControl.formattedText.MaxLineCount = 1;
             }

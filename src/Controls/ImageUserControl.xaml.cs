@@ -117,7 +117,7 @@ namespace LorveLin.Controls
                 }
                 else
                 {
-                    int widthToMove = (bmpImage.PixelWidth - (int)(SystemParameters.VirtualScreenWidth)) / (int)viewer.screenCount;
+                    int widthToMove = (bmpImage.PixelWidth - (int)(SystemParameters.VirtualScreenWidth)) / viewer.screenCount;
                     if (widthToMove > 0)
                     {
                         calcDurationTime = widthToMove / (Math.Abs(imgData.Initial_auto_pan));
@@ -236,7 +236,7 @@ namespace LorveLin.Controls
             PixelHeight = bitmapImage.PixelHeight;
             bitmapImage = null;
 
-            double k = (double)PixelWidth / (double)PixelHeight;
+            double k = (double)PixelWidth / PixelHeight;
 
             double newBmpHeight = 0.0f;
 
@@ -284,7 +284,7 @@ namespace LorveLin.Controls
                     {
                         g.DrawImage(bmp, new System.Drawing.Rectangle(0, 0, (int)newBmpWidth, (int)newBmpHeight));
 
-                        AddHotSpots(imgIdReady, g, (double)PixelWidth / newBmpWidth, (double)PixelHeight / newBmpHeight);
+                        AddHotSpots(imgIdReady, g, PixelWidth / newBmpWidth, PixelHeight / newBmpHeight);
 
                         MemoryStream ms = new MemoryStream();
                         newBmp.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
@@ -374,9 +374,9 @@ namespace LorveLin.Controls
 
                     if (!animate && ImageUserControl.currentXPos > 0)
                     {
-                        double reqWidth = xPosition + (double)SystemParameters.VirtualScreenWidth;
+                        double reqWidth = xPosition + SystemParameters.VirtualScreenWidth;
 
-                        double avgImageWidth = (double)(bmpImage.PixelWidth);
+                        double avgImageWidth = bmpImage.PixelWidth;
 
                         skippedPixels = currentXPos;
                     }
@@ -467,7 +467,7 @@ namespace LorveLin.Controls
 
                         if (xPosition + SystemParameters.VirtualScreenWidth < bmpImage.PixelWidth)
                         {
-                            xOffset = (bmpImage.PixelWidth - (int)SystemParameters.VirtualScreenWidth) / (int)screenCount;
+                            xOffset = (bmpImage.PixelWidth - (int)SystemParameters.VirtualScreenWidth) / screenCount;
                         }
 
                         ImageUserControl.currentXPos = (int)((windowIndex - 1) * (this.parent.Width));
@@ -513,7 +513,7 @@ namespace LorveLin.Controls
 
                 int screensInImage = 1;
               
-                screensInImage += (int)((this.parent.Width + calcDurationTime) / (bmpImage.PixelWidth / (int)screenCount));
+                screensInImage += (int)((this.parent.Width + calcDurationTime) / (bmpImage.PixelWidth / screenCount));
                 
                 if (bmpImage.StreamSource == null || double.IsNaN(parent.Height))
                 {
@@ -699,10 +699,10 @@ namespace LorveLin.Controls
                             iconImage.EndInit();
                             bmpHotSpots.Add(iconImage);
 
-                            int left = (int)((double)elem.left / XScale);
-                            int top = (int)((double)elem.top / YScale);
-                            int width = (int)((double)iconImage.PixelWidth);
-                            int height = (int)((double)iconImage.PixelHeight);
+                            int left = (int)(elem.left / XScale);
+                            int top = (int)(elem.top / YScale);
+                            int width = iconImage.PixelWidth;
+                            int height = iconImage.PixelHeight;
 
                             if (left > width / 2)
                             {

@@ -106,7 +106,7 @@ namespace LorveLin.Controls
                 {
                     if (src != null)
                     {
-                        ((IDisposable)(src)).Dispose();
+                        src.Dispose();
                     }
                 }
                 screenScale = scalingScreenFactorY / p2.Y;
@@ -210,7 +210,7 @@ namespace LorveLin.Controls
                 parameters[0] = true;
                 if (DownloadHandler.showWarningMessage == true)
                 {
-                    parameters[1] = "Internet connection problems";
+                    parameters[1] = DownloadHandler.warningMessage;
                 }
                 else if (DownloadHandler.lastMessage.ToLower() != "success")
                 {
@@ -249,7 +249,7 @@ namespace LorveLin.Controls
                 parameters[1] = true;
                 if (DownloadHandler.showWarningMessage == true)
                 {
-                    parameters[2] = "Internet connection problems";
+                    parameters[2] = DownloadHandler.warningMessage;
                 }
                 else if (DownloadHandler.lastMessage.ToLower() != "success")
                 {
@@ -435,7 +435,7 @@ namespace LorveLin.Controls
                                 }
                             }
                         }
-                        timeElapsed = (float)((DateTime.Now.Ticks - startTime) / (float)10000000);
+                        timeElapsed = (DateTime.Now.Ticks - startTime) / (float)TimeSpan.TicksPerSecond;
                     } while (timeElapsed <= secondsToWait && !doExit);
                 }
             }

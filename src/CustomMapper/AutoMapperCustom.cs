@@ -13,7 +13,7 @@ namespace LorveLin.CustomMapper
         {
             if (source != null)
             {
-                foreach (var srcprop in ((TSource)source).GetType().GetProperties())
+                foreach (var srcprop in source.GetType().GetProperties())
                 {
                     var propValue = srcprop.GetGetMethod().Invoke(source, null);
                     string name = srcprop.Name;
@@ -42,12 +42,12 @@ namespace LorveLin.CustomMapper
             TDestination dest = new TDestination();
             if (source != null)
             {
-                foreach (var srcprop in ((TSource)source).GetType().GetProperties())
+                foreach (var srcprop in source.GetType().GetProperties())
                 {
                     if (srcprop.DeclaringType.Equals(source.GetType()))
                     {
                         var propValue = srcprop.GetGetMethod().Invoke(source, null) == DBNull.Value ? null : srcprop.GetGetMethod().Invoke(source, null);
-                        foreach (var destProp in ((TDestination)dest).GetType().GetProperties())
+                        foreach (var destProp in dest.GetType().GetProperties())
                         {
                             if (destProp.Name.ToLower() == srcprop.Name.ToLower())
                             {

@@ -351,7 +351,7 @@ namespace LorveLin.Model
                             var newRow = db.ApplicationSettings.NewRow();
                             var tableData = CustomMapper.AutoMapperCustom.MapAppTypes<ApplicationSettings>(newRow, appSettings);
 
-                            tableData["Version"] = 1;
+                            tableData["Version"] = version;
                             db.ApplicationSettings.Rows.Add(tableData);
                         }
                         Commit();

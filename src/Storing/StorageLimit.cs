@@ -6,7 +6,6 @@ using LorveLin.ViewModel;
 using System.IO;
 using LorveLin.Controls;
 using System.Diagnostics;
-using LorveLin.Model;
 
 namespace LorveLin.Storing
 {

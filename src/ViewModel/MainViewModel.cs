@@ -758,7 +758,7 @@ namespace LorveLin.ViewModel
         {
             string images_path = GetImagesPath();
             images_path = images_path +"Hotspot/";
-            string full_path = images_path + unique_name.ToString();
+            string full_path = images_path + unique_name;
             return System.IO.File.Exists(full_path);
         }
 
@@ -880,7 +880,7 @@ namespace LorveLin.ViewModel
             {
                 if (settings == null)
                 {
-                    settings = db_model.LoadAppSettings(1);
+                    settings = db_model.LoadAppSettings(Settings.version);
                 }
             }
             return settings;

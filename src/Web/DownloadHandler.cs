@@ -76,7 +76,7 @@ namespace LorveLin.Web
 
             public void Run()
             {
-                while (!global::LorveLin.Controls.ImageViewer.doExit)
+                while (!ImageViewer.doExit)
                 {
                     if (downloadHandler != null &&
                         downloadHandler.serviceSSVR != null &&
@@ -148,11 +148,11 @@ namespace LorveLin.Web
             waitTime = waitTime < 120 ? 120 : waitTime;
 
             {
-                long waitStart = DateTime.Now.Ticks /  10000000; // to seconds 
+                long waitStart = DateTime.Now.Ticks / TimeSpan.TicksPerSecond; // to seconds 
                 while (!LorveLin.Controls.ImageViewer.doExit)
                 {                
                     Thread.Sleep(1000);
-                    waitStart = DateTime.Now.Ticks /  10000000; // to seconds 
+                    waitStart = DateTime.Now.Ticks / TimeSpan.TicksPerSecond; // to seconds 
                     if (waitStart - lastUpdateListTime > waitTime)
                     {
                         break;
@@ -162,7 +162,7 @@ namespace LorveLin.Web
                 while (waitStart - (dataInitializationTime + waitTime) < 0 && !LorveLin.Controls.ImageViewer.doExit)
                 {
                     Thread.Sleep(1000);
-                    waitStart = DateTime.Now.Ticks / 10000000; // to seconds 
+                    waitStart = DateTime.Now.Ticks / TimeSpan.TicksPerSecond; // to seconds 
                 }
 
                 if (!ViewModel.MainViewModel.updateListPending && !LorveLin.Controls.ImageViewer.doExit) // upodatelist is time consuming don't override it if it's pending 
@@ -182,7 +182,7 @@ namespace LorveLin.Web
             
             if (db_model != null) 
             {
-                ApplicationSettings appSettings = db_model.LoadAppSettings(1);
+                ApplicationSettings appSettings = db_model.LoadAppSettings(Settings.version);
             
                 if (workerThread == null)
                 {
@@ -191,7 +191,7 @@ namespace LorveLin.Web
                     workerThread = new Thread(t.Run);
                     String getParameter;
 
-                    if ( appSettings.CameraMode ==  1 )
+                    if ( appSettings.CameraMode == (int)Settings.Mode.BestShot )
                     {
                         getParameter = "&mode=best";
                     }
@@ -213,14 +213,14 @@ namespace LorveLin.Web
 
         public string CheckCameraImageListResponseStatus( string activationCode, bool bestShot ) 
         {
-            lastUpdateListTime = DateTime.Now.Ticks / 10000000;
+            lastUpdateListTime = DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
 
             const string unknownText = "Invalid activation code"; // till we get position data verify with no-server response
             string statusString = unknownText;
 
             if (db_model != null && serviceSSVR != null )
             {
-                ApplicationSettings appSettings = db_model.LoadAppSettings(1);
+                ApplicationSettings appSettings = db_model.LoadAppSettings(Settings.version);
 
                 String getParameter;
 
@@ -293,7 +293,7 @@ namespace LorveLin.Web
                 return null;
             }
 
-            var settings = db_model.LoadAppSettings(1);
+            var settings = db_model.LoadAppSettings(Settings.version);
             List<Data> data = null;
             JObject parsedData = new JObject();
 
@@ -333,7 +333,7 @@ namespace LorveLin.Web
                                     DownloadAndSaveImageFile(rec.distributor_logo, "", "Distributor");
                                 }
 
-                                if (settings.CameraMode == 1)
+                                if (settings.CameraMode == (int)Settings.Mode.BestShot)
                                 {
                                     image_mode = "?best=1";
                                 }
@@ -343,7 +343,7 @@ namespace LorveLin.Web
                                     Trace.TraceInformation("DownloadAndSaveImageFile: success,  rec.image {0} {1}", rec.image, rec.image_id);
                                     long tableID = Int64.MaxValue; 
                                     rec.TimeStamp = ts;
-                                    if ( !db_model.StoreTableData<Data>(ref tableID, rec, (System.Data.DataTable)db_model.db.CurrentListData, "ID") )
+                                    if ( !db_model.StoreTableData<Data>(ref tableID, rec, db_model.db.CurrentListData, "ID") )
                                     {
                                         Trace.TraceError("ParseCameraListResponse (!db_model.StoreTableData<Data>) -  {0} {1}", DateTime.Now.ToLongTimeString(), rec.image_id);
                                         continue;
@@ -406,7 +406,6 @@ namespace LorveLin.Web
                                             {
                                                 Trace.TraceError("Inner Exception =  {0} {1}\n", e.InnerException.Message, e.InnerException.StackTrace);
                                             }
-                                            String msg = rec.name + "; \n" + e.Message;
                                         }
                                         catch (System.InvalidOperationException e)
                                         {
@@ -429,7 +428,7 @@ namespace LorveLin.Web
             viewModel.MakeUpdateListsPending( null, data, false );
             viewModel.dataItemInitialized = true;
             viewModel.allDataInitialized = true;
-            lastUpdateListTime = DateTime.Now.Ticks / 10000000;
+            lastUpdateListTime = DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
             return data;
         }
         
@@ -664,7 +663,7 @@ namespace LorveLin.Web
             {
                 if (position.TryGetValue("main_logo", out jToken))
                 {
-                    if (jToken.HasValues && jToken.HasValues)
+                    if (jToken.HasValues)
                     {
                         main_logo = new Sponsor_logo();
                         JsonConvert.PopulateObject(jToken.ToString(), main_logo);
@@ -729,7 +728,7 @@ namespace LorveLin.Web
                     long tableID = imageID;
                     position_data.list = 1;
 
-                    if (!db_model.StoreTableData<Position>(ref tableID, position_data, (System.Data.DataTable)db_model.db.Position, "ID"))
+                    if (!db_model.StoreTableData<Position>(ref tableID, position_data, db_model.db.Position, "ID"))
                     {
                         Trace.TraceError("DownloadHandler:ParseCameraSettingsResponse  (position_data != null ) -  {0}  {1}", DateTime.Now.ToLongTimeString(), imageID);
                     }
@@ -747,7 +746,7 @@ namespace LorveLin.Web
 
                     if (DownloadAndSaveImageFile(main_logo.web_path, "", "Main"))
                     {
-                        if (!db_model.StoreTableData<Sponsor_logo>(ref tableID, main_logo, (System.Data.DataTable)db_model.db.Sponsor_logo, "ID"))
+                        if (!db_model.StoreTableData<Sponsor_logo>(ref tableID, main_logo, db_model.db.Sponsor_logo, "ID"))
                         {
                             Trace.TraceError("DownloadHandler:ParseCameraSettingsResponse  (main_logo != null ) -  {0} {1}", DateTime.Now.ToLongTimeString() , imageID);
                         }
@@ -772,7 +771,7 @@ namespace LorveLin.Web
 
                         if (DownloadAndSaveImageFile(record.web_path, "", "BottomLeft"))
                         {
-                            if (!db_model.StoreTableData<Sponsor_logo>(ref tableID, record, (System.Data.DataTable)db_model.db.Sponsor_logo, "ID"))
+                            if (!db_model.StoreTableData<Sponsor_logo>(ref tableID, record, db_model.db.Sponsor_logo, "ID"))
                             {
                                 Trace.TraceError("DownloadHandler:ParseCameraSettingsResponse  (left_sponsors != null ) -  {0} {1}", DateTime.Now.ToLongTimeString(), imageID);
                                 continue;
@@ -797,7 +796,7 @@ namespace LorveLin.Web
 
                         if (DownloadAndSaveImageFile(record.web_path, "", "TopRight"))
                         {
-                            if ( !db_model.StoreTableData<Sponsor_logo>(ref tableID, record, (System.Data.DataTable)db_model.db.Sponsor_logo, "ID") )
+                            if ( !db_model.StoreTableData<Sponsor_logo>(ref tableID, record, db_model.db.Sponsor_logo, "ID") )
                             {
                                 Trace.TraceError("DownloadHandler:ParseCameraSettingsResponse  (top_sponsors != null ) -  {0} {1}", DateTime.Now.ToLongTimeString(), imageID);
                                 continue;
@@ -885,7 +884,7 @@ namespace LorveLin.Web
                             
                             hotSpotsData.list = 1;
 
-                            if ( !db_model.StoreTableData<Hotspots>(ref tableID, hotSpotsData, (System.Data.DataTable)db_model.db.Hotspots, "ID") )
+                            if ( !db_model.StoreTableData<Hotspots>(ref tableID, hotSpotsData, db_model.db.Hotspots, "ID") )
                             {
                                 Trace.TraceError("DownloadHandler:ParseHotSpotData  (!db_model.StoreTableData<Hotspots> ) -  {0} {1}", DateTime.Now.ToLongTimeString(), imageID);
                                 ret = false;
@@ -1013,7 +1012,7 @@ namespace LorveLin.Web
                 tickerData.SettingsTableID = settingsID;
                 tickerData.list = 1;
                  
-                if ( !db_model.StoreTableData<Ticker>(ref tableID, tickerData, (System.Data.DataTable)db_model.db.LiveTicker, "ID") )
+                if ( !db_model.StoreTableData<Ticker>(ref tableID, tickerData, db_model.db.LiveTicker, "ID") )
                 {
                     Trace.TraceError("DownloadHandler:ParseTickerData  (!db_model.StoreTableData<Ticker> ) -  {0} {1}", DateTime.Now.ToLongTimeString(), imageID);
                     ret = false;
