@@ -58,7 +58,7 @@ namespace LorveLin.Controls {
         public static ManualResetEvent autoEvent = new ManualResetEvent(false);
 
         protected internal System.Windows.Window parentWindow;
-        protected internal Image imageCtrl, backroundImageCtrl;
+        protected internal Image imageCtrl, backgroundImageCtrl;
         protected internal List<Sponsor_logo> imageDataList;
 
         protected internal Distributor_Logo distrImgData;
@@ -83,39 +83,39 @@ namespace LorveLin.Controls {
             parentWindow = parent;
 
             imageCtrl = (Image)this.FindName("SponsorImage");
-            backroundImageCtrl = (Image)this.FindName("SponsorImageBackround");
+            backgroundImageCtrl = (Image)this.FindName("SponsorImageBackround");
             this.Type = Type;
 
             imagesList = new List<BitmapImage>();
 
             this.viewModel = viewModel;
             this.Changed += SponsorsUserControl_Changed;
-            if (!string.IsNullOrEmpty(Type) && imageCtrl != null && backroundImageCtrl != null) {
+            if (!string.IsNullOrEmpty(Type) && imageCtrl != null && backgroundImageCtrl != null) {
                if (Type == "BottomLeft")
                 {
                     imageCtrl.VerticalAlignment = VerticalAlignment.Bottom;
                     imageCtrl.HorizontalAlignment = HorizontalAlignment.Left;
-                    backroundImageCtrl.VerticalAlignment = VerticalAlignment.Bottom;
-                    backroundImageCtrl.HorizontalAlignment = HorizontalAlignment.Left;
+                    backgroundImageCtrl.VerticalAlignment = VerticalAlignment.Bottom;
+                    backgroundImageCtrl.HorizontalAlignment = HorizontalAlignment.Left;
                 } else if (Type == "TopRight")
                 {
                     imageCtrl.VerticalAlignment = VerticalAlignment.Top;
                     imageCtrl.HorizontalAlignment = HorizontalAlignment.Right;
-                    backroundImageCtrl.VerticalAlignment = VerticalAlignment.Top;
-                    backroundImageCtrl.HorizontalAlignment = HorizontalAlignment.Right;
+                    backgroundImageCtrl.VerticalAlignment = VerticalAlignment.Top;
+                    backgroundImageCtrl.HorizontalAlignment = HorizontalAlignment.Right;
                 } else if (Type == "Main")
                 {
                     imageCtrl.VerticalAlignment = VerticalAlignment.Top;
                     imageCtrl.HorizontalAlignment = HorizontalAlignment.Left;
-                    backroundImageCtrl.VerticalAlignment = VerticalAlignment.Top;
-                    backroundImageCtrl.HorizontalAlignment = HorizontalAlignment.Left;
+                    backgroundImageCtrl.VerticalAlignment = VerticalAlignment.Top;
+                    backgroundImageCtrl.HorizontalAlignment = HorizontalAlignment.Left;
                 }
                 else if (Type == "Distributor")
                 {
                     imageCtrl.VerticalAlignment = VerticalAlignment.Bottom;
                     imageCtrl.HorizontalAlignment = HorizontalAlignment.Right;
-                    backroundImageCtrl.VerticalAlignment = VerticalAlignment.Bottom;
-                    backroundImageCtrl.HorizontalAlignment = HorizontalAlignment.Right;
+                    backgroundImageCtrl.VerticalAlignment = VerticalAlignment.Bottom;
+                    backgroundImageCtrl.HorizontalAlignment = HorizontalAlignment.Right;
                 }
             }
         }
@@ -173,9 +173,9 @@ namespace LorveLin.Controls {
                 imageCtrl.BeginAnimation(UserControl.OpacityProperty, opacityImageAnimation);
 
                 if (imageIndex > 0){
-                    DoubleAnimation opacityBackroundImageAnimation = new DoubleAnimation(1, 0, TimeSpan.FromSeconds(1));
-                    backroundImageCtrl.Source = imagesList[imageIndex-1];
-                    backroundImageCtrl.BeginAnimation(UserControl.OpacityProperty, opacityBackroundImageAnimation);
+                    DoubleAnimation opacityBackgroundImageAnimation = new DoubleAnimation(1, 0, TimeSpan.FromSeconds(1));
+                    backgroundImageCtrl.Source = imagesList[imageIndex-1];
+                    backgroundImageCtrl.BeginAnimation(UserControl.OpacityProperty, opacityBackgroundImageAnimation);
                 }
                 Visibility = System.Windows.Visibility.Visible;
 

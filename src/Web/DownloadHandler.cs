@@ -89,7 +89,7 @@ namespace LorveLin.Web
                             DownloadHandler.showWarningMessage = false;
 
                             if (!ViewModel.MainViewModel.updateListPending &&
-                                !LorveLin.Controls.ImageViewer.doExit) // upodatelist may take a lot of time this is already checked in GetCameraImageListAndParseData() and ParseHotSpotData() but  maybe we ll avoid a lot of waiting
+                                !LorveLin.Controls.ImageViewer.doExit) // updatelist may take a lot of time this is already checked in GetCameraImageListAndParseData() and ParseHotSpotData() but  maybe we ll avoid a lot of waiting
                             {
                                 downloadHandler.ParseAndDownloadSettings( response );
                             }
@@ -165,7 +165,7 @@ namespace LorveLin.Web
                     waitStart = DateTime.Now.Ticks / TimeSpan.TicksPerSecond; // to seconds 
                 }
 
-                if (!ViewModel.MainViewModel.updateListPending && !LorveLin.Controls.ImageViewer.doExit) // upodatelist is time consuming don't override it if it's pending 
+                if (!ViewModel.MainViewModel.updateListPending && !LorveLin.Controls.ImageViewer.doExit) // updatelist is time consuming don't override it if it's pending 
                 {
                     viewModel.SSVRListToUpdateLastElement = 0;
                     viewModel.SSVRListToUpdate.Clear();
