@@ -78,8 +78,7 @@ namespace LorveLin.Controls
                     int colorEndPosIndex = nodes.Attributes[0].Value.IndexOf(";", colorPosIndex);
                     if (colorEndPosIndex != -1)
                     {
-                        string foreColor = "";
-                        foreColor = nodes.Attributes[0].Value.Substring(colorPosIndex + 7, colorEndPosIndex - (colorPosIndex + 7));
+                        string foreColor = nodes.Attributes[0].Value.Substring(colorPosIndex + 7, colorEndPosIndex - (colorPosIndex + 7));
                         Color color = (Color)ColorConverter.ConvertFromString(foreColor);
                         Brush brush = new SolidColorBrush(color);
 

@@ -238,9 +238,7 @@ namespace LorveLin.Controls
 
             double k = (double)PixelWidth / PixelHeight;
 
-            double newBmpHeight = 0.0f;
-
-            newBmpHeight = (int)SystemParameters.VirtualScreenHeight;
+            double newBmpHeight = (int)SystemParameters.VirtualScreenHeight;
 
             double newBmpWidth = newBmpHeight * k;
 

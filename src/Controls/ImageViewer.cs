@@ -401,7 +401,6 @@ namespace LorveLin.Controls
                                     {
                                         if (ret == 1)
                                         {
-                                            updateCameraLink = "";
                                             updateCameraLink = lastCameraLink;
                                             lastCameraLink = "";
                                             while (!doExit && updateCameraLink != lastCameraLink)

@@ -22,9 +22,7 @@ namespace LorveLin.Model
         public static string GetDataPath()
         {
             string dataPath = "";
-            string dataProductName = "";
-
-            dataProductName = "Alvebex Livecam Global";
+            string dataProductName = "Alvebex Livecam Global";
             try
             {
                 //64 Bit
@@ -48,8 +46,7 @@ namespace LorveLin.Model
 
         public static string GetImagesPath()
         {
-            string dataProductName = "";
-            dataProductName = "Alvebex Livecam Global";
+            string dataProductName = "Alvebex Livecam Global";
             string installPath = "";
             try
             {

@@ -233,12 +233,9 @@ namespace LorveLin.Web
                     getParameter = "&mode=last";
                 }
 
-                string url = "";
-                
-                url = Settings.ssvrListUrl + "?" + getParameter;
+                string url = Settings.ssvrListUrl + "?" + getParameter;
 
-                String response = "";
-                response = serviceSSVR.GetCameraListResponse(url);
+                String response = serviceSSVR.GetCameraListResponse(url);
 
                 if (!String.IsNullOrEmpty(response))
                 {
