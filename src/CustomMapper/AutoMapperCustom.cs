@@ -46,7 +46,8 @@ namespace LorveLin.CustomMapper
                 {
                     if (srcprop.DeclaringType.Equals(source.GetType()))
                     {
-                        var propValue = srcprop.GetGetMethod().Invoke(source, null) == DBNull.Value ? null : srcprop.GetGetMethod().Invoke(source, null);
+                        var propValue = srcprop.GetGetMethod().Invoke(source, null);
+                        if (propValue == DBNull.Value) propValue = null;
                         foreach (var destProp in dest.GetType().GetProperties())
                         {
                             if (destProp.Name.ToLower() == srcprop.Name.ToLower())
