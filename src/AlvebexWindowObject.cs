@@ -96,6 +96,7 @@ namespace LorveLin
             distributorLogo = viewer.viewModel.GetDistributorLogoForTransition();
             transitionString = viewer.viewModel.GetElement().name;
             settings = viewer.viewModel.GetApplicationSettings();
+            bool prepared = false;
             for (int i = 2; i > 0; --i)
             {
                 try
@@ -105,6 +106,7 @@ namespace LorveLin
                         contentControl.SetImageData(imgIdReady, viewer.viewModel.GetNextImage());
                     }
                     contentControl.PrepareImageData(viewer.screenCount, indexOfWindow, true);
+                    prepared = true;
                     i = 0;
                 }
                 catch (OutOfMemoryException e)
@@ -168,7 +170,7 @@ namespace LorveLin
            
            
             viewer.viewModel.dataItemInitialized = false;
-            return true;
+            return prepared;
         }
 
         public void BringToView()
@@ -271,7 +273,8 @@ namespace LorveLin
             nameTB.Width = window.Width;
             nameTB.Height = window.Height/5.0;
             nameTB.Margin = new Thickness(0.0, 200.0, 0.0, 0.0);
-            Canvas.SetBottom(new TextBlock() { Text = text, FontFamily = new FontFamily("Gotham"), FontSize = 25, Foreground =  Brushes.Black}, 10);
+            TextBlock statusTB = new TextBlock() { Text = text, FontFamily = new FontFamily("Gotham"), FontSize = 25, Foreground =  Brushes.Black};
+            Canvas.SetBottom(statusTB, 10);
             
             
             Rectangle rectangle = new Rectangle();
@@ -288,7 +291,7 @@ namespace LorveLin
             {
                 rectangle.Fill = Brushes.Gray;
             }
-                Canvas.SetTop(nameTB, (window.Height - nameTB.ActualHeight) / 2.0);
+                Canvas.SetTop(nameTB, (window.Height - nameTB.Height) / 2.0);
 
             Canvas.SetTop(rectangle, 0);
             transitionContentObject.Children.Add(rectangle);
@@ -326,6 +329,7 @@ namespace LorveLin
             }
 
             transitionContentObject.Children.Add(nameTB);
+            transitionContentObject.Children.Add(statusTB);
 
 
             if (showWarningMessage)
@@ -389,6 +393,7 @@ namespace LorveLin
             ImageViewer.doExit = true;
             bottomLeftSponsor.StopThreads();
             topRightSponsor.StopThreads();
+            MainLogo.StopThreads();
             clockUserControl.StopThreads();
             viewer.StopThreads();
             viewer.viewModel.OnKeyPressed();
@@ -400,6 +405,7 @@ namespace LorveLin
             ImageViewer.doExit = true;
             bottomLeftSponsor.StopThreads();
             topRightSponsor.StopThreads();
+            MainLogo.StopThreads();
             clockUserControl.StopThreads();
             viewer.StopThreads();
             viewer.viewModel.OnKeyPressed();
@@ -414,6 +420,7 @@ namespace LorveLin
                 ImageViewer.doExit = true;
                 bottomLeftSponsor.StopThreads();
                 topRightSponsor.StopThreads();
+                MainLogo.StopThreads();
                 clockUserControl.StopThreads();
                 viewer.StopThreads();
                 viewer.viewModel.OnKeyPressed();

@@ -61,6 +61,7 @@ namespace LorveLin
                {
                   Trace.TraceError("Inner Exception =  {0} {1}\n", exc.InnerException.Message, exc.InnerException.StackTrace);
                }
+               Current.Shutdown();
             }
          }
          else

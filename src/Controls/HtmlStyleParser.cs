@@ -149,46 +149,46 @@ namespace LorveLin.Controls
                             Trace.TraceInformation("HtmlParser::ParseSpanNode::SetFontSize textCounter {0} count {1} InnerText.Length {2} \n", count, textCounter, nodes.InnerText.Length);
                         }
                     }
+                }
 
-                    if (nodes.Attributes[0].Value.IndexOf("text-decoration") != -1)
+                if (nodes.Attributes[0].Value.IndexOf("text-decoration") != -1)
+                {
+                    int count = nodes.InnerText.Length;
+                    if (textCounter + count > textOut.Length)
                     {
-                        int count = nodes.InnerText.Length;
-                        if (textCounter + count > textOut.Length)
+                        Trace.TraceInformation("HtmlParser::ParseSpanNode::text-decoration count {0} textOut.Length {1}\n", count, textOut.Length);
+                        if (textOut.Length >= textCounter)
                         {
-                            Trace.TraceInformation("HtmlParser::ParseSpanNode::text-decoration count {0} textOut.Length {1}\n", count, textOut.Length);
-                            if (textOut.Length >= textCounter)
-                            {
-                                count = textOut.Length - textCounter;
-                            }
-                            else
-                                count = 0;
+                            count = textOut.Length - textCounter;
+                        }
+                        else
+                            count = 0;
 
-                            Trace.TraceInformation("HtmlParser::ParseSpanNode::text-decoration count {0} nodes.InnerText.Length {1}\n", count, nodes.InnerText.Length);
-                        }
-                        try
+                        Trace.TraceInformation("HtmlParser::ParseSpanNode::text-decoration count {0} nodes.InnerText.Length {1}\n", count, nodes.InnerText.Length);
+                    }
+                    try
+                    {
+                        if (nodes.Attributes[0].Value.IndexOf("underline;") != -1)
                         {
-                            if (nodes.Attributes[0].Value.IndexOf("underline;") != -1)
-                            {
-                                parentControl.formattedText.SetTextDecorations(System.Windows.TextDecorations.Underline, textCounter, count);
-                            }
-                            if (nodes.Attributes[0].Value.IndexOf("line-through;") != -1)
-                            {
-                                parentControl.formattedText.SetTextDecorations(System.Windows.TextDecorations.Strikethrough, textCounter, count);
-                            }
-                            if (nodes.Attributes[0].Value.IndexOf("overline;") != -1)
-                            {
-                                parentControl.formattedText.SetTextDecorations(System.Windows.TextDecorations.OverLine, textCounter, count);
-                            }
+                            parentControl.formattedText.SetTextDecorations(System.Windows.TextDecorations.Underline, textCounter, count);
                         }
-                        catch (Exception ex)
+                        if (nodes.Attributes[0].Value.IndexOf("line-through;") != -1)
                         {
-                            Trace.TraceError("Exception =  {0}  {1} textCounter = {2}, textOut= {3}  nodes.InnerText.Length = {4} count = {5}\n", ex.Message, ex.StackTrace, textCounter, textOut, nodes.InnerText.Length, count);
-                            if (ex.InnerException != null)
-                            {
-                                Trace.TraceError("Inner Exception =  {0} {1}\n", ex.InnerException.Message, ex.InnerException.StackTrace);
-                            }
-                            Trace.TraceInformation("HtmlParser::ParseSpanNode::text-decoration textCounter {0} count {1} InnerText.Length {2} \n", count, textCounter, nodes.InnerText.Length);
+                            parentControl.formattedText.SetTextDecorations(System.Windows.TextDecorations.Strikethrough, textCounter, count);
                         }
+                        if (nodes.Attributes[0].Value.IndexOf("overline;") != -1)
+                        {
+                            parentControl.formattedText.SetTextDecorations(System.Windows.TextDecorations.OverLine, textCounter, count);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace.TraceError("Exception =  {0}  {1} textCounter = {2}, textOut= {3}  nodes.InnerText.Length = {4} count = {5}\n", ex.Message, ex.StackTrace, textCounter, textOut, nodes.InnerText.Length, count);
+                        if (ex.InnerException != null)
+                        {
+                            Trace.TraceError("Inner Exception =  {0} {1}\n", ex.InnerException.Message, ex.InnerException.StackTrace);
+                        }
+                        Trace.TraceInformation("HtmlParser::ParseSpanNode::text-decoration textCounter {0} count {1} InnerText.Length {2} \n", count, textCounter, nodes.InnerText.Length);
                     }
                 }
             }

@@ -792,9 +792,11 @@ namespace LorveLin.Controls
                                         }
                                     }
 
-                                    g.FillRectangle(new System.Drawing.SolidBrush(realcol), r);
+                                    using (var backBrush = new System.Drawing.SolidBrush(realcol)) g.FillRectangle(backBrush, r);
 
-                                    g.DrawString(elem.title, font, new System.Drawing.SolidBrush(title_col), new System.Drawing.PointF(r.X, r.Y), verticalFormat);
+                                    using (var titleBrush = new System.Drawing.SolidBrush(title_col)) g.DrawString(elem.title, font, titleBrush, new System.Drawing.PointF(r.X, r.Y), verticalFormat);
+                                    font.Dispose();
+                                    verticalFormat.Dispose();
 
                                 }
                                 else
@@ -838,8 +840,9 @@ namespace LorveLin.Controls
                                         }
                                     }
 
-                                    g.FillRectangle(new System.Drawing.SolidBrush(realcol), r);
-                                    g.DrawString(elem.title, font, new System.Drawing.SolidBrush(title_col), new System.Drawing.PointF(r.X, r.Y));
+                                    using (var backBrush = new System.Drawing.SolidBrush(realcol)) g.FillRectangle(backBrush, r);
+                                    using (var titleBrush = new System.Drawing.SolidBrush(title_col)) g.DrawString(elem.title, font, titleBrush, new System.Drawing.PointF(r.X, r.Y));
+                                    font.Dispose();
                                 }
                             }
                         }

@@ -174,6 +174,7 @@ namespace LorveLin.Controls
                     if ((workerThread.ThreadState).ToString().Contains("Unstarted"))
                     {
                         workerThread.Priority = ThreadPriority.Normal;
+                        waitingThread.secondsToWait = seconds;
                         workerThread.Start();
                     }
                     else

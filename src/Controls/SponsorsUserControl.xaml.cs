@@ -206,7 +206,7 @@ namespace LorveLin.Controls {
             imageIndex = 0;
             imagesList.Clear();
 
-            this.imageDataList = imageDataList;
+            this.imageDataList = new List<Sponsor_logo>();
 
             Width = 250;
             Height = 250;        
@@ -240,15 +240,16 @@ namespace LorveLin.Controls {
                         bitmap.StreamSource = ms;
                         bitmap.EndInit();
                         imagesList.Add(bitmap);
+                        this.imageDataList.Add(sponsorlogoData);
                     }
                 }
                 NextImage();
                 if (imagesList.Count > 1)
                 {
                     waitingThread.wait = true;
-                    if (imageDataList[0].duration != null)
+                    if (this.imageDataList[0].duration != null)
                     {
-                        waitingThread.duration = (int)imageDataList[0].duration;
+                        waitingThread.duration = (int)this.imageDataList[0].duration;
                     }
                     workerThread = new Thread(new ThreadStart(waitingThread.Run));
                     workerThread.IsBackground = true;

@@ -118,6 +118,7 @@ namespace LorveLin.Controls {
                 pathAnimationStoryboard.RepeatBehavior = RepeatBehavior.Forever;
 
                 pathAnimationStoryboard.Begin(this, true);
+                return true;
             }
             return false;
         }

@@ -39,7 +39,7 @@ namespace LorveLin.Model
                 dataPath = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Alvebex\\" + dataProductName + "\\Settings", "DataDir", Directory.GetCurrentDirectory()); 
             }
             if (string.IsNullOrEmpty(dataPath))
-                dataPath = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Alvebex\\" + dataProductName + "\\Settings", "DataDir", Directory.GetCurrentDirectory()); 
+                dataPath = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Alvebex\\" + dataProductName + "\\Settings", "DataDir", Directory.GetCurrentDirectory()) ?? Directory.GetCurrentDirectory(); 
             
             return dataPath;
         }
@@ -64,7 +64,7 @@ namespace LorveLin.Model
                 installPath = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Alvebex\\" + dataProductName + "\\Settings", "MainDir", Directory.GetCurrentDirectory()); 
             }
             if (string.IsNullOrEmpty(installPath))
-                installPath = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Alvebex\\" + dataProductName + "\\Settings", "MainDir", Directory.GetCurrentDirectory()); 
+                installPath = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Alvebex\\" + dataProductName + "\\Settings", "MainDir", Directory.GetCurrentDirectory()) ?? Directory.GetCurrentDirectory(); 
 
 
             return installPath + "\\Images\\";

@@ -380,7 +380,7 @@ namespace LorveLin.ViewModel
                 }
             }
 
-            return false;
+            return allStorageDataInitialized;
         }
 
         public Position GetImagePosition(long image_id)
